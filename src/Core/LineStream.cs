@@ -321,7 +321,7 @@ namespace BriraDex.Power.Protocol.Core
                                     // The command before the ';' is queued without the ';'. The
                                     // comment that follows starts at the ';' itself.
                                     CollectLine(rx_buffer, src, cur);
-                                    src = cur + 1;
+                                    src = cur;
                                     next_state = parsestateEnum.READ_COMMENT;
                                 }
                                   else   if (c == 0x23) // # found , Read checksum

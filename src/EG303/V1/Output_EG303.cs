@@ -336,7 +336,7 @@ namespace BriraDex.Power.Protocol.EG303.V1
                     Console.WriteLine(e.Message);
                 }
             }
-            else if (type == CalibrationConstants.FACTORY_FIELD_RESET)  //two different constants depending on the system type.  The 353.GND has unique calibration parameters to account for the input voltages
+            else if (type == CalibrationConstants.RESTORE_FROM_FLASH)  //two different constants depending on the system type.  The 353.GND has unique calibration parameters to account for the input voltages
             {
                 try
                 {

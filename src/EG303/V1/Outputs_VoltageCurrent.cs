@@ -129,9 +129,9 @@ namespace BriraDex.Power.Protocol.EG303.V1
             }
             else
             {
-                // The four trailing commas keep the column count equal to the header so the first
+                // The six trailing commas keep the column count equal to the header so the first
                 // row still lines up.
-                str = "Do not parse this string. For display / debug / Logging only. Subject to change without notice,,,,";
+                str = "Do not parse this string. For display / debug / Logging only. Subject to change without notice,,,,,,";
                 warning_ToCsv = false;
             }
             return str;
@@ -250,7 +250,7 @@ namespace BriraDex.Power.Protocol.EG303.V1
             }
             else
             {
-                str = "Do not parse this string. For display / debug / Logging only. Subject to change without notice,,,,";
+                str = "Do not parse this string. For display / debug / Logging only. Subject to change without notice,,,,,,";
                 warning_ToCsv = false;
             }
             return str;

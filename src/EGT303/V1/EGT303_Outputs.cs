@@ -231,7 +231,7 @@ namespace BriraDex.Power.Protocol.EGT303.V1
                 try { device.protocol.RunCommand(prefix + ".CAL_DEFAULT"); } 
                 catch(Exception e) { Console.WriteLine(e.Message); }
             }
-            else if (type == CalibrationConstants.LAST_STORED)
+            else if (type == CalibrationConstants.RESTORE_FROM_FLASH)
             {
                 try { device.protocol.RunCommand(prefix + ".CAL_LOAD"); }
                 catch (Exception e) { Console.WriteLine(e.Message); }

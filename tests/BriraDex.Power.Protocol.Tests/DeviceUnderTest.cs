@@ -1,0 +1,52 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using Xunit;
+
+// The stand-in devices and the supplies' polling threads share two cores and one environment
+// variable; the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BriraDex.Power.Protocol.Tests
+{
+    /// <summary>
+    /// One device stand-in (PsuDevice MODEL) on a socat pseudo-terminal, listed in FTD2XX_PORTS so
+    /// that the library reaches it through the FTDI stand-in.
+    /// </summary>
+    internal sealed class DeviceUnderTest : IDisposable
+    {
+        private static readonly object env_lock = new object();
+        private readonly Process socat;
+        private readonly string dir;
+        public readonly string Port;
+
+        public DeviceUnderTest(string model)
+        {
+            dir = Path.Combine(Path.GetTempPath(), "psudevice-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            Port = Path.Combine(dir, "tty" + model);
+            var start = new ProcessStartInfo("socat") { UseShellExecute = false };
+            start.ArgumentList.Add("PTY,link=" + Port + ",raw,echo=0");
+            start.ArgumentList.Add("EXEC:dotnet " + Path.Combine(AppContext.BaseDirectory, "PsuDevice.dll") + " " + model);
+            socat = Process.Start(start);
+            WaitFor(() => File.Exists(Port), "socat made no pty");
+            lock (env_lock)
+            {
+                string ports = Environment.GetEnvironmentVariable("FTD2XX_PORTS");
+                Environment.SetEnvironmentVariable("FTD2XX_PORTS", string.IsNullOrEmpty(ports) ? Port : ports + ":" + Port);
+            }
+        }
+
+        public static void WaitFor(Func<bool> condition, string what, int ms = 15000)
+        {
+            Assert.True(SpinWait.SpinUntil(condition, ms), "Timed out: " + what);
+        }
+
+        public void Dispose()
+        {
+            try { socat.Kill(true); socat.WaitForExit(5000); } catch (InvalidOperationException) { }
+            try { Directory.Delete(dir, true); } catch (IOException) { }
+        }
+    }
+}
