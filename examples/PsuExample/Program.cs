@@ -24,6 +24,15 @@ class Program
                 setDemand = () => { eg303.Beam.PrimaryDemand = demand; eg303.Beam.Enable = true; };
                 psu = eg303;
                 break;
+            case "EG603":
+                var eg603 = new BriraDex.Power.Protocol.EG603.V1.EG603();
+                setDemand = () =>
+                {
+                    Console.WriteLine("modules: " + string.Join(", ", eg603.System.ModuleVersions) + "; sensors: " + string.Join(", ", eg603.System.InternalSensors));
+                    eg603.Accelerator.PrimaryDemand = demand; eg603.Accelerator.Enable = true;
+                };
+                psu = eg603;
+                break;
             default:
                 Console.Error.WriteLine("unknown model " + args[0]);
                 return 2;

@@ -1,5 +1,3 @@
-using BriraDex.Power.Protocol.Core.FennovanProtocol;
-
 using BriraDex.Power.Protocol.Core.V1;
 using System;
 using System.Collections.Generic;

@@ -125,9 +125,10 @@ namespace BriraDex.Power.Protocol.EG603.V1
 
         public void GetAllParams()
         {
-            // The system type is read first, then the protocol version.
+            // The system type is read first, then the protocol version and the serial number.
             GetSystemType();
             GetProtocolVersion();
+            serialNumber.RefreshWith(GetString, "SER");
         }
 
         protected void RunCommand_WithDisconnectReconnect(string name, int Timeout = -1, int Retries = -1)
@@ -143,13 +144,14 @@ namespace BriraDex.Power.Protocol.EG603.V1
 
         public void CheckForAndSetReadWriteParams()
         {
-            // Each command is written only when its parameter has changed. The four checks always
-            // run in this order: clear, reset, restart, then the service mode string.
+            // Each command is written only when its parameter has changed. The five checks always
+            // run in this order: clear, reset, restart, the serial number, then the service mode string.
             clearallfaultflags.SendIfChanged(RunCommand, "CLEAR");
             // RESET goes through the disconnect variant because the device power cycles and sends
             // no ACK or NAK. ForceDisconnect is then set so the link gets rebuilt.
             reset.SendIfChanged(RunCommand_WithDisconnectReconnect, "RESET");   // Causes a Power Cycle and reconnects to device - won't ack /NAK like a normal command                             
             reboot.SendIfChanged(RunCommand, "RESTART");
+            serialNumber.SendIfChanged(SetString, "SER");
             serviceMode.SendIfChanged(SetString, "PASSWORD");
         }
 

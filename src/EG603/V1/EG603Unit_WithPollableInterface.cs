@@ -3,8 +3,6 @@ using BriraDex.Power.Protocol.Core.V1;
 using System;
 using System.Threading;
 
-using BriraDex.Power.Protocol.Core.FennovanProtocol;
-
 namespace BriraDex.Power.Protocol.EG603.V1
 {
     // class that bridges from channel-talking to EG603 specific API

@@ -170,8 +170,8 @@ namespace BriraDex.Power.Protocol.EG603.V1
             }
             else
             {   // First Call gets a warning
-                // The four trailing commas pad the warning line into extra CSV columns.
-                ret = "Do not parse this string. For display / debug / Logging only. Subject to change without notice,,,,";
+                // The six trailing commas keep the column count equal to the header.
+                ret = "Do not parse this string. For display / debug / Logging only. Subject to change without notice,,,,,,";
                 warning_ToCsv = false;
             }
 
@@ -257,7 +257,7 @@ namespace BriraDex.Power.Protocol.EG603.V1
             }
             else
             {   // First Call gets a warning
-                ret = "Do not parse this string. For display / debug / Logging only. Subject to change without notice,,,,";
+                ret = "Do not parse this string. For display / debug / Logging only. Subject to change without notice,,,,,,";
                 warning_ToCsv = false;
             }
 
