@@ -27,7 +27,7 @@ namespace BriraDex.Power.Protocol.Core.V1
         protected bool own_device;
         public event Action<string> DebugMessage;
         public event Action<string> ReceivedComment;
-        [Obsolete("Lines that answer no request; use DebugMessage")]
+        [Obsolete]
         public event Action<string> ReceivedFault;
         #endregion
 
@@ -106,9 +106,9 @@ namespace BriraDex.Power.Protocol.Core.V1
                 protocol.ModemControls.RTS = true;
                 protocol.ParserMessage += s => DebugMessage?.Invoke(s);
                 protocol.ReceivedComment += s => ReceivedComment?.Invoke(s);
-#pragma warning disable 618
+#pragma warning disable 612
                 protocol.ReceivedFaulty += s => { DebugMessage?.Invoke("Unexpected line:" + s); ReceivedFault?.Invoke(s); };
-#pragma warning restore 618
+#pragma warning restore 612
                 device.protocol = protocol;
             }
             else
