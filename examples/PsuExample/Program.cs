@@ -24,6 +24,11 @@ class Program
                 setDemand = () => { eg303.Beam.PrimaryDemand = demand; eg303.Beam.Enable = true; };
                 psu = eg303;
                 break;
+            case "EGT303":
+                var egt303 = new BriraDex.Power.Protocol.EGT303.V1.EGT303();
+                setDemand = () => { egt303.Beam.PrimaryDemand = demand; egt303.Beam.Enable = true; };
+                psu = egt303;
+                break;
             default:
                 Console.Error.WriteLine("unknown model " + args[0]);
                 return 2;

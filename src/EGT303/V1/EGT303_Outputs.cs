@@ -388,7 +388,7 @@ namespace BriraDex.Power.Protocol.EGT303.V1
             }
             else
             {
-                ret = "Do not parse this string. For display / debug / Logging only. Subject to change without notice,,,,";
+                ret = "Do not parse this string. For display / debug / Logging only. Subject to change without notice,,,,,,";
                 warning_ToCsv = false;
             }
 
@@ -508,7 +508,7 @@ namespace BriraDex.Power.Protocol.EGT303.V1
             }
             else
             {
-                ret = "Do not parse this string. For display / debug / Logging only. Subject to change without notice,,,,";
+                ret = "Do not parse this string. For display / debug / Logging only. Subject to change without notice,,,,,,";
                 warning_ToCsv = false;
             }
             return ret;
