@@ -33,6 +33,16 @@ class Program
                 };
                 psu = eg603;
                 break;
+            case "EGT303":
+                var egt303 = new BriraDex.Power.Protocol.EGT303.V1.EGT303();
+                setDemand = () =>
+                {
+                    egt303.G1.SetCalToConstant(CalibrationConstants.VOLTS, false);
+                    Console.WriteLine("G1 calibration: " + string.Join(" ", egt303.G1.GetCalibration()));
+                    egt303.Beam.PrimaryDemand = demand; egt303.Beam.Enable = true;
+                };
+                psu = egt303;
+                break;
             default:
                 Console.Error.WriteLine("unknown model " + args[0]);
                 return 2;
