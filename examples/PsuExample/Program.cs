@@ -24,6 +24,11 @@ class Program
                 setDemand = () => { eg303.Beam.PrimaryDemand = demand; eg303.Beam.Enable = true; };
                 psu = eg303;
                 break;
+            case "EG353":
+                var eg353 = new BriraDex.Power.Protocol.EG353.V1.EG353();
+                setDemand = () => { eg353.Beam.PrimaryDemand = demand; eg353.Beam.Enable = true; };
+                psu = eg353;
+                break;
             default:
                 Console.Error.WriteLine("unknown model " + args[0]);
                 return 2;

@@ -1,4 +1,3 @@
-using BriraDex.Power.Protocol.Core.FennovanProtocol;
 using BriraDex.Power.Protocol.Core.Helpers;
 using System;
 using System.Collections.Generic;
