@@ -43,6 +43,11 @@ class Program
                 };
                 psu = egt303;
                 break;
+            case "EG353":
+                var eg353 = new BriraDex.Power.Protocol.EG353.V1.EG353();
+                setDemand = () => { eg353.Beam.PrimaryDemand = demand; eg353.Beam.Enable = true; };
+                psu = eg353;
+                break;
             default:
                 Console.Error.WriteLine("unknown model " + args[0]);
                 return 2;
