@@ -24,6 +24,15 @@ class Program
                 setDemand = () => { eg303.Beam.PrimaryDemand = demand; eg303.Beam.Enable = true; };
                 psu = eg303;
                 break;
+            case "XRG70":
+                var xrg70 = new BriraDex.Power.Protocol.XRG70.V1.XRG70();
+                setDemand = () =>
+                {
+                    xrg70.Beam.PrimaryDemand = demand; xrg70.Beam.Enable = true;            // volts, HV on
+                    xrg70.Filament.PrimaryDemand = 1.75f; xrg70.Filament.Enable = true;     // amps
+                };
+                psu = xrg70;
+                break;
             default:
                 Console.Error.WriteLine("unknown model " + args[0]);
                 return 2;

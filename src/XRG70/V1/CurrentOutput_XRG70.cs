@@ -13,7 +13,7 @@ namespace BriraDex.Power.Protocol.XRG70.V1
         protected internal Param_ReadWrite<float> pdemandstandby = new Param_ReadWrite<float>("pdemandstandby", 0);
         protected internal Param_Readonly<float> p_standby_actual = new Param_Readonly<float>("p_standby_actual", 0);
         //
-        public CurrentOutput_XRG70(SimpleLegacy.Device d, string _namelocal, string _classificationlocal) : base(d, _namelocal, _classificationlocal)
+        public CurrentOutput_XRG70(SimplePsu.Device d, string _namelocal, string _classificationlocal) : base(d, _namelocal, _classificationlocal)
         {
         }
 
@@ -190,7 +190,7 @@ namespace BriraDex.Power.Protocol.XRG70.V1
             if (warning_ToCsv)
             {
                 warning_ToCsv = false;
-                return "Do not parse this string. For display / debug / Logging only. Subject to change without notice,,,,";
+                return "Do not parse this string. For display / debug / Logging only. Subject to change without notice,,,,,,";
             }
 
             var n = (Enable) ? ("ENA") : ("dis");

@@ -16,5 +16,15 @@ namespace BriraDex.Power.Protocol.XRG70.V1
         /// Gets the current software version.
         /// </summary>
         string SoftwareVersion { get; }
+
+        /// <summary>
+        /// Reads a raw parameter from the unit, bypassing the polled values.
+        /// </summary>
+        string UserProtocol_GetString(string command, int timeout);
+
+        /// <summary>
+        /// Writes a raw parameter to the unit, bypassing the polled values.
+        /// </summary>
+        void UserProtocol_SetString(string command, string value, int timeout);
     }
 }

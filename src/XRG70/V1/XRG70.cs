@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using BriraDex.Power.Protocol.Core.FennovanProtocol;
 using BriraDex.Power.Protocol.Core.V1;
 using BriraDex.Power.Protocol.Core.Helpers;
 using System.IO.Ports;
@@ -50,9 +49,7 @@ namespace BriraDex.Power.Protocol.XRG70.V1
         public override string ToCsvHeader()
         {
             StringBuilder sb = new StringBuilder(200);
-            sb.Append(base.ToCsvHeader() + ",");
-            sb.Append("tmp_gnd" + ",");
-            sb.Append("tmp_flt" + ",");
+            sb.Append(base.ToCsvHeader());
             sb.Append(System.SystemStatus.ToCsvHeader() + ",");
             sb.Append(Beam.ToCsvHeader() + ",");
             sb.Append(Filament.ToCsvHeader());
@@ -190,7 +187,7 @@ namespace BriraDex.Power.Protocol.XRG70.V1
                 onDebugMessage("Poll:" + te.Message);
                 // Don't want to crash out of a thread as it would have to be re-started for a new connection attempt to ever happen.
             } 
-            catch (ErrorException ee) 
+            catch (BriraDex.Power.Protocol.Core.FennovanProtocol.ErrorException ee) 
             {
                 onDebugMessage("Poll:" + ee.Message);
             }

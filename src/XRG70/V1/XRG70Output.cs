@@ -1,23 +1,10 @@
 using System;
 using BriraDex.Power.Protocol.Core.V1;
-using BriraDex.Power.Protocol.Core.FennovanProtocol;
 using BriraDex.Power.Protocol.Core.Helpers;
 namespace BriraDex.Power.Protocol.XRG70.V1
 {
-    #region Public Interfaces
-    public interface IBeam_XRG70: IOutput_XRG70, IPrimary, IMonitorsRaw  // External Interface to the Beam, multiple interfaces here such as other power levels. Don't expose ones not implementing though.
-    {        
-        new Single PrimaryDemand { get; set; } // Advanced IDE bug workaround for multiple inheritance.
-    }
-    public interface IFilament_XRG70: IOutput_XRG70 // External Interface to the Current Output, multiple interfaces here such as other power levels. Don't expose ones not implementing though.
-    {  }
-    public interface IOutput_XRG70 : IOutput
-    {
-        XRG70_OutputStatus OutputStatus { get; }
-    }
-    #endregion
     #region Output base classes - Not Public
-    internal class Output_XRG70 : SimpleLegacy
+    internal class Output_XRG70 : SimplePsu
     {             // Base class, one for each power output. 
         // First step commonizes everything in both VolOut and CurOut that IS NOT class specific.
         #region Parameters        
@@ -185,7 +172,7 @@ namespace BriraDex.Power.Protocol.XRG70.V1
                 outString = string.Format("{0},", Enable ? "ENA" : "dis");
                 outString += string.Format("{0:00000.0},{1:00000.0},{2,12:G6},{3,12:G6},{4:00000.0},{5,12:G6}", PrimaryDemand, PrimaryDemandActual, SecondaryDemand, SecondaryDemandActual, PrimaryMonitor, SecondaryMonitor);
             }
-            else { outString = "Do not parse this string. For display / debug / Logging only. Subject to change without notice,,,,"; warning_ToCsv = false; }
+            else { outString = "Do not parse this string. For display / debug / Logging only. Subject to change without notice,,,,,,"; warning_ToCsv = false; }
             return outString;
         }
         #endregion

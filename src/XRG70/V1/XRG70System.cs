@@ -1,21 +1,14 @@
 using System;
 using BriraDex.Power.Protocol.Core.V1;
-using BriraDex.Power.Protocol.Core.FennovanProtocol;
 using System.Text;
 using System.IO.Ports;
 namespace BriraDex.Power.Protocol.XRG70.V1
 {
-    public interface ISystem_XRG70: ISystem    // External Interface to the System, multiple interfaces here such as other power levels. Don't expose ones not implementing though.
-    {        
-        XRG70_SystemStatus SystemStatus { get; }
-        string UserProtocol_GetString(string command, int timeout);
-        void UserProtocol_SetString(string command, string value, int timeout);
-    }
     /// <summary>
     /// Only the reset command is writable here. Everything else is read once at connect, apart from
     /// status, which is read every poll.
     /// </summary>
-    internal class XRG70System : SimpleLegacy, ISystem_XRG70           // Class that controls system related parameters - everything bar power outputs
+    internal class XRG70System : SimplePsu, ISystem_XRG70           // Class that controls system related parameters - everything bar power outputs
     {
         #region Parameters
         protected internal Param_Command reset = new Param_Command("reset");
