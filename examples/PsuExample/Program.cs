@@ -24,6 +24,12 @@ class Program
                 setDemand = () => { eg303.Beam.PrimaryDemand = demand; eg303.Beam.Enable = true; };
                 psu = eg303;
                 break;
+            case "KEITHLEY2000":   // a meter: DEMAND is the current range it switches to
+                var k2000 = new BriraDex.Power.Protocol.Keithley2000.Keithley2000();
+                setDemand = () => { k2000.Input.Mode = BriraDex.Power.Protocol.Keithley2000.MeterMode.Amps; k2000.Input.RangeAmps = demand;
+                                     k2000.System.OnScreenMessage("RANGE " + demand + "A", 2000); };
+                psu = k2000;
+                break;
             default:
                 Console.Error.WriteLine("unknown model " + args[0]);
                 return 2;

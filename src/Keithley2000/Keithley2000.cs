@@ -44,7 +44,7 @@ namespace BriraDex.Power.Protocol.Keithley2000 {
         }
 
         public override string ToCsvHeader() {
-            return base.ToCsvHeader() + ",sample,units,range";
+            return base.ToCsvHeader() + "sample,units,range";
         }
 
         /// <summary>

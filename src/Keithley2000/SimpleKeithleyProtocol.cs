@@ -220,18 +220,15 @@ namespace BriraDex.Power.Protocol.Keithley2000 {
 
 
         /// <summary>
-        /// processResultResponse runs once for every byte of a line, not once per line. With a
-        /// query pending, the first call completes it and the rest are reported as faulty.
+        /// processResultResponse runs once per line: with a query pending the line completes it,
+        /// otherwise it is reported as faulty.
         /// </summary>
         private void LineReady() {
             byte[] line;
             while ((line = line_stream.Read()) != null) {
                 int n = line.Length;
                 if (n != 0) {
-                    for (int i=0; i < n; i++) {
-                        byte c = line[i];
-                        processResultResponse(line, i, n);
-                    }
+                    processResultResponse(line, 0, n);
                 }
             }
         }
