@@ -24,6 +24,15 @@ class Program
                 setDemand = () => { eg303.Beam.PrimaryDemand = demand; eg303.Beam.Enable = true; };
                 psu = eg303;
                 break;
+            case "EG323":
+                var eg323 = new BriraDex.Power.Protocol.EG323.V1.EG323();
+                setDemand = () =>
+                {
+                    eg323.Beam.PrimaryDemand = demand; eg323.Beam.Enable = true;
+                    eg323.Filament.PrimaryDemand = 1.8f; eg323.Filament.Enable = true;
+                };
+                psu = eg323;
+                break;
             default:
                 Console.Error.WriteLine("unknown model " + args[0]);
                 return 2;

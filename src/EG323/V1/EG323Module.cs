@@ -29,6 +29,11 @@ namespace BriraDex.Power.Protocol.EG323.V1
         Param_Readonly<float> v24 = new Param_Readonly<float>("v24", 0);
 
         /// <summary>
+        /// Variant configuration number of the unit
+        /// </summary>
+        Param_Readonly<uint> variant = new Param_Readonly<uint>("SYSVER", 0);
+
+        /// <summary>
         /// Constructor
         /// </summary>
         public EG323Module(Device d, String pfx, String _namelocal)
@@ -94,6 +99,23 @@ namespace BriraDex.Power.Protocol.EG323.V1
         public void GetV24()
         {
             v24.RefreshWith(GetFloat(prefix + ".V24", -1, -1));
+        }
+
+        /// <summary>
+        /// Variant configuration number, as last read by GetVariant
+        /// </summary>
+        public uint Variant
+        {
+            get { return variant.GetValue(); }
+        }
+
+        /// <summary>
+        /// Update the variant from the unit. SYSVER is sent without the module prefix, so both
+        /// modules read the same unit-wide value.
+        /// </summary>
+        public void GetVariant()
+        {
+            variant.RefreshWith(GetUInteger("SYSVER", -1, -1));
         }
         #endregion
 

@@ -1,7 +1,6 @@
 using System;
 using BriraDex.Power.Protocol.Core.V1;
 using BriraDex.Power.Protocol.Core.Helpers;
-using BriraDex.Power.Protocol.Core.FennovanProtocol;
 using System.Threading;
 using System.Text;
 

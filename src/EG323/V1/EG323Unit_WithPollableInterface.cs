@@ -1,7 +1,6 @@
 using System;
 using BriraDex.Power.Protocol.Core.V1;
 using BriraDex.Power.Protocol.Core.Helpers;
-using BriraDex.Power.Protocol.Core.FennovanProtocol;
 using System.Threading;
 
 namespace BriraDex.Power.Protocol.EG323.V1
@@ -128,6 +127,7 @@ namespace BriraDex.Power.Protocol.EG323.V1
             ReadBackChangingReadOnlyParameters();
             Grounded_internal.GetTemperature();
             Grounded_internal.GetV24();
+            Grounded_internal.GetVariant();
             System_internal.GetSystemStatus();
 
             // Currently we only permit temp/v24 probing if the interlock is satisfied
@@ -140,6 +140,7 @@ namespace BriraDex.Power.Protocol.EG323.V1
                     Floating_internal.GetSoftwareVersion();
                     Floating_internal.GetTemperature();
                     Floating_internal.GetV24();
+                    Floating_internal.GetVariant();
                 }
                 catch { }
             }
@@ -306,7 +307,7 @@ namespace BriraDex.Power.Protocol.EG323.V1
                     c = ConnectionStates.AwaitingConnection;
                     onDebugMessage("Poll:" + e.Message);
                 }
-                catch (ErrorException e)
+                catch (Core.FennovanProtocol.ErrorException e)
                 {
                     onDebugMessage("Poll:" + e.Message);
                 }

@@ -13,6 +13,7 @@ namespace BriraDex.Power.Protocol.EG323.V1
 
         protected internal string prefix;
         protected internal string name;
+        protected internal string classification;
 
         /// <summary>
         /// Control the on and off of the HV Output
@@ -82,6 +83,9 @@ namespace BriraDex.Power.Protocol.EG323.V1
         {
             prefix = pfx;
             name = _namelocal;
+            // The beam sits on the grounded module; every other output floats on the beam
+            // potential with the floating module.
+            classification = (pfx == "B") ? "GROUNDED" : "FLOATING";
         }
 
         /// <summary>
@@ -92,6 +96,13 @@ namespace BriraDex.Power.Protocol.EG323.V1
             get { return name; }
         }
 
+        /// <summary>
+        /// Module the output sits on: "GROUNDED" or "FLOATING"
+        /// </summary>
+        public String Classification
+        {
+            get { return classification; }
+        }
 
     #region Control Registers
         /// <summary>
@@ -138,6 +149,14 @@ namespace BriraDex.Power.Protocol.EG323.V1
         {
             get { return wobblerdepth.GetValue(); }
             set { wobblerdepth.SetValue(value); }
+        }
+
+        /// <summary>
+        /// Wobbler running, from the output status bits
+        /// </summary>
+        public bool WobblerEnabled
+        {
+            get { return outputStatus.GetValue().Wobble; }
         }
 
         /// <summary>
@@ -191,6 +210,22 @@ namespace BriraDex.Power.Protocol.EG323.V1
         public float PrimaryDemandMaximum
         {
             get { return pmax.GetValue(); }
+        }
+
+        /// <summary>
+        /// Positive limit: the maximum when it is positive, else 0
+        /// </summary>
+        public float PrimaryDemandMaxPos
+        {
+            get { return (pmax.GetValue() >= 0) ? pmax.GetValue() : 0; }
+        }
+
+        /// <summary>
+        /// Negative limit: the maximum when it is negative, else 0
+        /// </summary>
+        public float PrimaryDemandMaxNeg
+        {
+            get { return (pmax.GetValue() <= 0) ? pmax.GetValue() : 0; }
         }
 
         /// <summary>
