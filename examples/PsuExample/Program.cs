@@ -63,6 +63,15 @@ class Program
                                      k2000.System.OnScreenMessage("RANGE " + demand + "A", 2000); };
                 psu = k2000;
                 break;
+            case "EG323":
+                var eg323 = new BriraDex.Power.Protocol.EG323.V1.EG323();
+                setDemand = () =>
+                {
+                    eg323.Beam.PrimaryDemand = demand; eg323.Beam.Enable = true;
+                    eg323.Filament.PrimaryDemand = 1.8f; eg323.Filament.Enable = true;
+                };
+                psu = eg323;
+                break;
             default:
                 Console.Error.WriteLine("unknown model " + args[0]);
                 return 2;
