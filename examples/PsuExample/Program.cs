@@ -24,6 +24,11 @@ class Program
                 setDemand = () => { eg303.Beam.PrimaryDemand = demand; eg303.Beam.Enable = true; };
                 psu = eg303;
                 break;
+            case "HPEBEAM":
+                var hpebeam = new BriraDex.Power.Protocol.HPEBeam.V1.HPEBeam();
+                setDemand = () => { hpebeam.Beam.PrimaryDemand = demand; hpebeam.Beam.Enable = true; };
+                psu = hpebeam;
+                break;
             default:
                 Console.Error.WriteLine("unknown model " + args[0]);
                 return 2;

@@ -88,7 +88,7 @@ namespace BriraDex.Power.Protocol.HPEBeam.V1
         }
         public void GetSerialNumber()
         {
-            serialNumber.RefreshWith(GetString, "SERIAL");
+            serialNumber.RefreshWith(GetString, "SER");
         }
 
         public string SoftwareVersion
@@ -241,10 +241,10 @@ namespace BriraDex.Power.Protocol.HPEBeam.V1
 
         public void CheckForAndSetReadWriteParams()
         {
+            clear.SendIfChanged(RunCommand, "CLEAR");
             // RESET goes through the reconnect path, but RESTART does not set ForceDisconnect.
             reset.SendIfChanged(RunCommand_WithDisconnectReconnect, "RESET");
             reboot.SendIfChanged(RunCommand, "RESTART");
-            // Reads use SERIAL, but writes use SER.
             serialNumber.SendIfChanged(SetString, "SER");
 
             serviceMode.SendIfChanged(SetString, "PASSWORD");

@@ -72,6 +72,7 @@ namespace BriraDex.Power.Protocol.HPEBeam.V1
                 if (timer_p1.Expired)
                 {
                     ReadBackProtocol_ALL2();
+                    System_internal.GetTemperature();
                     timer_p1.Reset();
                 }
             }

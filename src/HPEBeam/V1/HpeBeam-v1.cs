@@ -544,9 +544,8 @@ namespace BriraDex.Power.Protocol.HPEBeam.V1
             }
             else
             {
-                // The warning row pads with commas in the same way as the beam's. The grid CSV
-                // line has fewer columns.
-                sb.Append("Do not parse this string. For display / debug / Logging only. Subject to change without notice,,,,");
+                // The warning row pads with commas to the grid's column count, as the beam's does.
+                sb.Append("Do not parse this string. For display / debug / Logging only. Subject to change without notice,,,,,");
                 warning_ToCsv = false;
             }
             return (sb.ToString());
@@ -678,7 +677,7 @@ namespace BriraDex.Power.Protocol.HPEBeam.V1
             }
             else
             {
-                sb.Append("Do not parse this string. For display / debug / Logging only. Subject to change without notice,,,,");
+                sb.Append("Do not parse this string. For display / debug / Logging only. Subject to change without notice,,,,,,,,");
                 warning_ToCsv = false;
             }
             return (sb.ToString());
