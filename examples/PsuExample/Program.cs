@@ -72,6 +72,11 @@ class Program
                 };
                 psu = eg323;
                 break;
+            case "HPEBEAM":
+                var hpebeam = new BriraDex.Power.Protocol.HPEBeam.V1.HPEBeam();
+                setDemand = () => { hpebeam.Beam.PrimaryDemand = demand; hpebeam.Beam.Enable = true; };
+                psu = hpebeam;
+                break;
             default:
                 Console.Error.WriteLine("unknown model " + args[0]);
                 return 2;
