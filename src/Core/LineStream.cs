@@ -533,9 +533,12 @@ namespace BriraDex.Power.Protocol.Core
             lock (rx_lock)
             {
                 // Dequeuing first frees a backlog slot, so the following ReadByteStream can pull
-                // more bytes. This returns null when no line is queued.
+                // more bytes. A line those bytes complete is returned too, since their ready event
+                // may already have been spent. This returns null when no line is queued.
                 byte[] line = (rx_queue.Count > 0) ? rx_queue.Dequeue() : null;
                 ReadByteStream();
+                if (line == null && rx_queue.Count > 0)
+                    line = rx_queue.Dequeue();
                 return line;
             }
         }

@@ -215,6 +215,20 @@ namespace BriraDex.Power.Protocol.Tests
         }
 
         [Fact]
+        public void ReadReturnsALineThatItsOwnByteReadCompletes()
+        {
+            // The bytes' ready event was spent while the reader was busy: Read must not leave the
+            // line it pulls in sitting in the queue.
+            var stream = new MemoryByteStream();
+            var lines = new LineStream(stream);
+            stream.Feed(MemoryByteStream.Bytes("A=1\r\n"));
+            Assert.Equal("A=1", Encoding.Latin1.GetString(lines.Read()));
+            stream.Feed(MemoryByteStream.Bytes("B=2\r\n"), false);
+            Assert.Equal("B=2", Encoding.Latin1.GetString(lines.Read()));
+            Assert.Null(lines.Read());
+        }
+
+        [Fact]
         public void BinaryPayloadIsCollectedWithItsLine()
         {
             var stream = new MemoryByteStream();

@@ -44,10 +44,11 @@ namespace BriraDex.Power.Protocol.Tests
                 psu.Filament.PrimaryDemand = 1.5f;
                 psu.Filament.Enable = true;
                 psu.System.SerialNumber = "EG603-0999";
-                DeviceUnderTest.WaitFor(() => psu.Accelerator.PrimaryMonitor == 1500f && psu.Filament.PrimaryMonitor == 1.5f, "monitors follow demands");
-                Assert.Equal(2.25f, psu.Filament.SecondaryMonitor, 3);
+                // Each value is read on its own, so all of them are waited for.
+                DeviceUnderTest.WaitFor(() => psu.Accelerator.PrimaryMonitor == 1500f && psu.Filament.PrimaryMonitor == 1.5f
+                                              && Math.Abs(psu.Filament.SecondaryMonitor - 2.25f) < 1e-3
+                                              && psu.System.SystemStatus.AcceleratorOn && psu.System.SystemStatus.FilamentOn, "monitors follow demands");
                 Assert.Equal(0f, psu.Extractor.PrimaryMonitor);
-                Assert.True(psu.System.SystemStatus.AcceleratorOn && psu.System.SystemStatus.FilamentOn);
                 Assert.False(psu.System.SystemStatus.ExtractorOn);
                 Assert.Equal("EG603-0999", Wire(psu).GetString("SER", 500));
 

@@ -1,3 +1,4 @@
+using System.Threading;
 using BriraDex.Power.Protocol.Core.V1;
 using BriraDex.Power.Protocol.Keithley2000;
 using Xunit;
@@ -83,6 +84,9 @@ namespace BriraDex.Power.Protocol.Tests
             ((Keithley2000System)meter.System).UserProtocol_SetString(":SENS:FUNC", "'RES'", 500);
             DeviceUnderTest.WaitFor(() => meter.Input.Measurment == 4702.81, "ohms reading");
             meter.Close();
+            // Replies carry no name: let a reading still on its way land before the port reopens,
+            // or it would answer the next session's first query.
+            Thread.Sleep(300);
 
             meter.Open(dev.Port);
             try

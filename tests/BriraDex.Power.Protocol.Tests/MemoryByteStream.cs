@@ -31,14 +31,15 @@ namespace BriraDex.Power.Protocol.Tests
             return s + "#" + (sum & 0xff).ToString("X2");
         }
 
-        public void Feed(byte[] data)
+        public void Feed(byte[] data, bool raise = true)
         {
             lock (rx)
             {
                 foreach (byte b in data)
                     rx.Enqueue(b);
             }
-            OnReadReadyEvent();
+            if (raise)
+                OnReadReadyEvent();
         }
 
         protected override void DoWrite(byte[] buffer, int offset, int count)
