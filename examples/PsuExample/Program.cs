@@ -57,10 +57,14 @@ class Program
                 };
                 psu = xrg70;
                 break;
-            case "KEITHLEY2000":   // a meter: DEMAND is the current range it switches to
+            case "KEITHLEY2000":   // a meter: DEMAND > 0 is the current range it switches to, else volts
                 var k2000 = new BriraDex.Power.Protocol.Keithley2000.Keithley2000();
-                setDemand = () => { k2000.Input.Mode = BriraDex.Power.Protocol.Keithley2000.MeterMode.Amps; k2000.Input.RangeAmps = demand;
-                                     k2000.System.OnScreenMessage("RANGE " + demand + "A", 2000); };
+                setDemand = () =>
+                {
+                    if (demand > 0) { k2000.Input.Mode = BriraDex.Power.Protocol.Keithley2000.MeterMode.Amps; k2000.Input.RangeAmps = demand; }
+                    else k2000.Input.Mode = BriraDex.Power.Protocol.Keithley2000.MeterMode.Volts;
+                    k2000.System.OnScreenMessage(demand > 0 ? "RANGE " + demand + "A" : "VOLTS", 2000);
+                };
                 psu = k2000;
                 break;
             case "EG323":
@@ -74,7 +78,15 @@ class Program
                 break;
             case "HPEBEAM":
                 var hpebeam = new BriraDex.Power.Protocol.HPEBeam.V1.HPEBeam();
-                setDemand = () => { hpebeam.Beam.PrimaryDemand = demand; hpebeam.Beam.Enable = true; };
+                setDemand = () =>
+                {
+                    hpebeam.Beam.PrimaryDemand = demand; hpebeam.Beam.Enable = true;
+                    hpebeam.Filament.PrimaryDemand = 1.2f; hpebeam.Filament.Enable = true;
+                    hpebeam.System.ClearAllOutputFaultFlags();
+                    hpebeam.System.UserProtocol_SetString("F.IS", "0.25", 500);   // changed on the device side
+                    Thread.Sleep(300);
+                    Console.WriteLine("filament slew picked up from the unit: " + hpebeam.Filament.PrimarySlewRate);
+                };
                 psu = hpebeam;
                 break;
             default:
