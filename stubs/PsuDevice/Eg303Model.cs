@@ -2,35 +2,28 @@
 // believable start values, no canned replies. Voltage outputs B, E, R, S and current output F,
 // the GND/FD modules, calibration constants and the binary ALL frame (revision D, or B when
 // ALLREV=B is set over the wire).
-using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 
 namespace PsuDevice
 {
     [Model("EG303", "EG303-22")]
-    public sealed class Eg303Model : SimplePsuModel
+    public sealed class Eg303Model : EgFamilyModel
     {
-        /// <summary>
-        /// Prefix, primary/secondary quantity letter (V or I), maximum, slew, secondary monitor per
-        /// unit of demand, enable bit in STAT (the "on" bit is the next one up). Order = ALL frame order.
-        /// </summary>
-        static readonly (string P, string Q, string S, double Max, double Slew, double SecScale, uint StatBit)[] Outputs =
+        /// <summary>Order = ALL frame order.</summary>
+        static readonly Output[] Outputs =
         {
-            ("B", "V", "I", 30000, 500, 1e-9, 0x001),
-            ("E", "V", "I", 10000, 500, 2e-9, 0x010),
-            ("R", "V", "I", 5000, 500, 1e-9, 0x100),
-            ("S", "V", "I", -3000, 500, 1e-9, 0x040),
-            ("F", "I", "V", 3, 0.1, 1.5, 0x004),
+            new Output("B", "V", "I", 30000, 500, 1e-9, 0x001),
+            new Output("E", "V", "I", 10000, 500, 2e-9, 0x010),
+            new Output("R", "V", "I", 5000, 500, 1e-9, 0x100),
+            new Output("S", "V", "I", -3000, 500, 1e-9, 0x040),
+            new Output("F", "I", "V", 3, 0.1, 1.5, 0x004),
         };
 
-        /// <summary>Calibration names and their new-build defaults (Output_EG303.cs, constants_of_counts).</summary>
-        static readonly string[] Cal = { "PDAC", "PADC", "RFB", "SADC" };
+        /// <summary>Calibration new-build defaults (Output_EG303.cs, constants_of_counts).</summary>
         static readonly double[] CalDefaults = { 0, 655.35, 0, 0, 0.000011920931, 0, 0, 0, 0, 0, 0.000011920931, 0 };
 
         readonly Stopwatch clock = Stopwatch.StartNew();
-        readonly Dictionary<string, string> savedCal = new Dictionary<string, string>();
 
         public Eg303Model()
         {
@@ -41,85 +34,21 @@ namespace PsuDevice
             Add("PASSWORD", Kind.Text, "", true);
             Add("STAT", Kind.Register, "0000", true);   // settable: bit 10 (0400) opens the chamber interlock
             Add("ALLREV", Kind.Text, "D", true, v => v.Length == 1 && char.IsLetter(v[0]));
-            foreach ((string m, string ver, double temp, double v24) in new[] { ("GND", "2.4.1", 35.2, 24.05), ("FD", "2.3.7", 33.8, 23.96) })
-            {
-                Add(m + ".SWVER", Kind.Text, ver);
-                Add(m + ".TEMP", temp);
-                Add(m + ".V24", v24);
-            }
-
-            foreach (var o in Outputs)
-            {
-                string x = o.P + ".";
-                Add(x + "EN", Kind.Bool, "0", true);
-                Add(x + o.Q + "D", 0, true);
-                Add(x + o.Q + "S", o.Slew, true);
-                Add(x + "WF", 0, true);
-                Add(x + "WD", 0, true);
-                Add(x + o.Q + "MAX", o.Max);
-                Add(x + o.Q + "A", 0);
-                Add(x + o.Q + "M", 0);
-                Add(x + o.S + "M", 0);
-                Add(x + "ST", Kind.Register, "0000");
-                Add(x + "FLT", Kind.Register, "0000", true);   // settable so a test can inject a fault for CLEAR
-                for (int i = 0; i < 12; i++)
-                {
-                    Add(CalKey(x, i), CalDefaults[i], true);
-                    savedCal[CalKey(x, i)] = Table[CalKey(x, i)];
-                }
-                Command(x + "CAL_SAVE", () => CopyCal(x, Table, savedCal));
-                Command(x + "CAL_LOAD", () => CopyCal(x, savedCal, Table));
-                Command(x + "CAL_DEFAULT", () => Enumerable.Range(0, 12).ToList().ForEach(i => Table[CalKey(x, i)] = Text(CalDefaults[i])));
-
-                // Actual and primary monitor follow the demand while enabled; the secondary is
-                // proportional (beam current from voltage, filament voltage from current).
-                Follow(x + o.Q + "A", x + o.Q + "D", x + "EN");
-                Follow(x + o.Q + "M", x + o.Q + "D", x + "EN");
-                Follow(x + o.S + "M", x + o.Q + "D", x + "EN", o.SecScale);
-                // Output status (EG303_Core.cs): bit 0 enable, 1 on, 5 wobble, 13 fault.
-                Bit(x + "ST", 0x0001, x + "EN");
-                Bit(x + "ST", 0x0002, x + "EN");
-                Bit(x + "ST", 0x0020, () => On(x + "EN") && On(x + "WD") && On(x + "WF"));
-                Bit(x + "ST", 0x2000, x + "FLT");
-                // System status: this output's enable/on pair.
-                Bit("STAT", o.StatBit | o.StatBit << 1, x + "EN");
-            }
-            Bit("STAT", 0x2000, () => Array.Exists(Outputs, o => On(o.P + ".FLT")));
+            AddModules(("GND", "2.4.1", 35.2, 24.05), ("FD", "2.3.7", 33.8, 23.96));
+            // Output status as in EG303_Core.cs; STAT bit 13: a fault on any output.
+            AddOutputs(Outputs, 0x2000, CalDefaults);
             Frame("ALL", All);
-        }
-
-        static string CalKey(string x, int i)
-        {
-            return x + "CAL_" + Cal[i / 3] + "_" + new[] { "C", "X1", "X2" }[i % 3];
-        }
-
-        static void CopyCal(string x, Dictionary<string, string> from, Dictionary<string, string> to)
-        {
-            for (int i = 0; i < 12; i++)
-            {
-                to[CalKey(x, i)] = from[CalKey(x, i)];
-            }
         }
 
         /// <summary>
         /// EG303Unit_WithPollableInterface.ReadBackProtocol1: u16 timestamp (ms), revision char,
-        /// u16 system status, then per output u16 status, u16 faults, f32 actual, f32 primary
-        /// monitor, f32 secondary monitor. Revision B has no R block (D: 85 bytes, B: 69).
+        /// u16 system status, then the output blocks. Revision B has no R block (D: 85 bytes, B: 69).
         /// </summary>
         byte[] All()
         {
             string rev = Table["ALLREV"];
             FrameWriter f = new FrameWriter().U16((uint)clock.ElapsedMilliseconds).Byte((byte)rev[0]).U16(Reg("STAT"));
-            foreach (var o in Outputs)
-            {
-                if (rev == "B" && o.P == "R")
-                {
-                    continue;
-                }
-                string x = o.P + ".";
-                f.U16(Reg(x + "ST")).U16(Reg(x + "FLT")).F32(Num(x + o.Q + "A")).F32(Num(x + o.Q + "M")).F32(Num(x + o.S + "M"));
-            }
-            return f.ToArray();
+            return AllBlocks(f, Outputs.Where(o => rev != "B" || o.P != "R")).ToArray();
         }
     }
 }

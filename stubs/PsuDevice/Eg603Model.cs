@@ -7,7 +7,7 @@ using System;
 namespace PsuDevice
 {
     [Model("EG603")]
-    public sealed class Eg603Model : SimplePsuModel
+    public sealed class Eg603Model : EgFamilyModel
     {
         /// <summary>
         /// Prefix, primary/secondary quantity letter (V or I), positive and negative limit, slew,
@@ -45,27 +45,8 @@ namespace PsuDevice
                 }
                 Add(x + o.Q + "POS", o.Pos);
                 Add(x + o.Q + "NEG", o.Neg);
-                Add(x + o.Q + "A", 0);
-                Add(x + o.Q + "M", 0);
-                Add(x + o.S + "M", 0);
-                Add(x + "ST", Kind.Register, "0000");
-                Add(x + "FLT", Kind.Register, "0000", true);   // settable so a test can inject a fault for CLEAR
-
-                // Actual and primary monitor follow the demand while enabled; the secondary is
-                // proportional (beam current from voltage, filament voltage from current).
-                Follow(x + o.Q + "A", x + o.Q + "D", x + "EN");
-                Follow(x + o.Q + "M", x + o.Q + "D", x + "EN");
-                Follow(x + o.S + "M", x + o.Q + "D", x + "EN", o.SecScale);
-                // Output status (EG603.cs): bit 0 enable, 1 on, 5 wobble, 13 fault.
-                Bit(x + "ST", 0x0001, x + "EN");
-                Bit(x + "ST", 0x0002, x + "EN");
-                if (o.Q == "V")
-                {
-                    Bit(x + "ST", 0x0020, () => On(x + "EN") && On(x + "WD") && On(x + "WF"));
-                }
-                Bit(x + "ST", 0x2000, x + "FLT");
-                // System status: this output's enable/on pair.
-                Bit("STAT", o.StatBit | o.StatBit << 1, x + "EN");
+                // Output status as in EG603.cs (no wobble on the current output).
+                AddMonitors(x, o.Q, o.S, o.SecScale, o.StatBit, o.Q == "V");
             }
             Bit("STAT", 0x2000, () => Array.Exists(Outputs, o => On(o.P + ".FLT")));
         }
