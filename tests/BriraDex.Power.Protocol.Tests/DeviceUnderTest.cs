@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using BriraDex.Power.Protocol.Core.V1;
 using Xunit;
 
 // The stand-in devices and the supplies' polling threads share two cores and one environment
@@ -36,6 +37,17 @@ namespace BriraDex.Power.Protocol.Tests
                 string ports = Environment.GetEnvironmentVariable("FTD2XX_PORTS");
                 Environment.SetEnvironmentVariable("FTD2XX_PORTS", string.IsNullOrEmpty(ports) ? Port : ports + ":" + Port);
             }
+        }
+
+        /// <summary>
+        /// A new supply opened on this device, once its polling thread has connected.
+        /// </summary>
+        public T Connect<T>() where T : PowerSupply, new()
+        {
+            var psu = new T();
+            psu.Open(Port);
+            WaitFor(() => psu.ConnectionState == ConnectionStates.Connected, typeof(T).Name + " connected");
+            return psu;
         }
 
         public static void WaitFor(Func<bool> condition, string what, int ms = 15000)

@@ -12,19 +12,11 @@ namespace BriraDex.Power.Protocol.Tests
 
     public class Eg303Tests
     {
-        private static EG303 Connect(DeviceUnderTest dev)
-        {
-            var psu = new EG303();
-            psu.Open(dev.Port);
-            DeviceUnderTest.WaitFor(() => psu.ConnectionState == ConnectionStates.Connected, "EG303 connected");
-            return psu;
-        }
-
         [Fact]
         public void Job_ConnectsSetsADemandReadsItBackClearsFaultsAndLogsCsv()
         {
             using var dev = new DeviceUnderTest("EG303");
-            var psu = Connect(dev);
+            var psu = dev.Connect<EG303>();
             try
             {
                 Assert.Equal("EG303-22", psu.System.SystemType);
@@ -57,7 +49,7 @@ namespace BriraDex.Power.Protocol.Tests
         public void AllFrame_RevisionsDAndBDecodeIntoTheRightOutputs()
         {
             using var dev = new DeviceUnderTest("EG303");
-            var psu = Connect(dev);
+            var psu = dev.Connect<EG303>();
             try
             {
                 psu.Reference.PrimaryDemand = 300f;
@@ -89,12 +81,12 @@ namespace BriraDex.Power.Protocol.Tests
         public void Connect_LeavesTheFloatingModuleAloneWhileTheInterlockIsOpen()
         {
             using var dev = new DeviceUnderTest("EG303");
-            var psu = Connect(dev);
+            var psu = dev.Connect<EG303>();
             Assert.Equal("2.3.7", psu.Floating.SoftwareVersion);
             psu.System.UserProtocol_SetString("STAT", "0400", 500);
             psu.Close();
 
-            var again = Connect(dev);
+            var again = dev.Connect<EG303>();
             try
             {
                 Assert.True(again.System.SystemStatus.ChamberInterlockOpen);
@@ -111,7 +103,7 @@ namespace BriraDex.Power.Protocol.Tests
         public void Reset_MakesTheUnitReconnect()
         {
             using var dev = new DeviceUnderTest("EG303");
-            var psu = Connect(dev);
+            var psu = dev.Connect<EG303>();
             var states = new List<ConnectionStates>();
             psu.ConnectionStateChange += s => { lock (states) states.Add(s); };
             try

@@ -11,19 +11,11 @@ namespace BriraDex.Power.Protocol.Tests
 
     public class Eg323Tests
     {
-        private static EG323 Connect(DeviceUnderTest dev)
-        {
-            var psu = new EG323();
-            psu.Open(dev.Port);
-            DeviceUnderTest.WaitFor(() => psu.ConnectionState == ConnectionStates.Connected, "EG323 connected");
-            return psu;
-        }
-
         [Fact]
         public void Job_ConnectsSetsTwoOutputsReportsARefusedDemandAndLogsCsv()
         {
             using var dev = new DeviceUnderTest("EG323");
-            var psu = Connect(dev);
+            var psu = dev.Connect<EG323>();
             int refused = 0;
             psu.DebugMessage += m => { if (m.Contains("'E2'")) Interlocked.Increment(ref refused); };
             try
@@ -62,7 +54,7 @@ namespace BriraDex.Power.Protocol.Tests
         public void AllFrame_RevisionsDCAndBPutEachBlockInItsOwnOutput()
         {
             using var dev = new DeviceUnderTest("EG323");
-            var psu = Connect(dev);
+            var psu = dev.Connect<EG323>();
             try
             {
                 (IOutput_EG323 Output, float Demand)[] set =
@@ -103,7 +95,7 @@ namespace BriraDex.Power.Protocol.Tests
         public void Calibration_CallsReachTheDeviceAndOnlyTheStoredOnesSurviveALoad()
         {
             using var dev = new DeviceUnderTest("EG323");
-            var psu = Connect(dev);
+            var psu = dev.Connect<EG323>();
             try
             {
                 Assert.Equal(655.35f, psu.Extractor.GetCalibration()[1]);

@@ -9,19 +9,11 @@ namespace BriraDex.Power.Protocol.Tests
 
     public class Eg353Tests
     {
-        private static EG353 Connect(DeviceUnderTest dev)
-        {
-            var psu = new EG353();
-            psu.Open(dev.Port);
-            DeviceUnderTest.WaitFor(() => psu.ConnectionState == ConnectionStates.Connected, "EG353 connected");
-            return psu;
-        }
-
         [Fact]
         public void Job_ConnectsSetsDemandsReadsThemBackClearsFaultsAndLogsCsv()
         {
             using var dev = new DeviceUnderTest("EG353");
-            var psu = Connect(dev);
+            var psu = dev.Connect<EG353>();
             try
             {
                 Assert.Equal("EG353-30", psu.System.SystemType);
@@ -65,7 +57,7 @@ namespace BriraDex.Power.Protocol.Tests
         public void Protocol_ChoosesThePollPath(string model, bool frameRead)
         {
             using var dev = new DeviceUnderTest(model);
-            var psu = Connect(dev);
+            var psu = dev.Connect<EG353>();
             try
             {
                 psu.System.UserProtocol_SetString("STAT", "0400", 500);
@@ -93,7 +85,7 @@ namespace BriraDex.Power.Protocol.Tests
         public void AllFrame_RevisionsCAAndBDecodeIntoTheRightOutputs()
         {
             using var dev = new DeviceUnderTest("EG353");
-            var psu = Connect(dev);
+            var psu = dev.Connect<EG353>();
             try
             {
                 psu.Beam.Enable = psu.Extractor.Enable = psu.Suppressor.Enable = psu.Filament.Enable = true;

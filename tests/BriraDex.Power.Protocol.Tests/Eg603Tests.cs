@@ -11,14 +11,6 @@ namespace BriraDex.Power.Protocol.Tests
 
     public class Eg603Tests
     {
-        private static EG603 Connect(DeviceUnderTest dev)
-        {
-            var psu = new EG603();
-            psu.Open(dev.Port);
-            DeviceUnderTest.WaitFor(() => psu.ConnectionState == ConnectionStates.Connected, "EG603 connected");
-            return psu;
-        }
-
         /// <summary>Talks to the stand-in over the supply's own link, as a service tool would.</summary>
         private static EG603System Wire(EG603 psu)
         {
@@ -29,7 +21,7 @@ namespace BriraDex.Power.Protocol.Tests
         public void Job_ConnectsSetsDemandsReadsThemBackClearsFaultsAndLogsCsv()
         {
             using var dev = new DeviceUnderTest("EG603");
-            var psu = Connect(dev);
+            var psu = dev.Connect<EG603>();
             try
             {
                 Assert.Equal("EG603", psu.System.SystemType);
@@ -70,7 +62,7 @@ namespace BriraDex.Power.Protocol.Tests
         public void ModuleVersions_GroundedThenFloatingFromSwver_AndReadAgainAfterReset()
         {
             using var dev = new DeviceUnderTest("EG603");
-            var psu = Connect(dev);
+            var psu = dev.Connect<EG603>();
             var states = new List<ConnectionStates>();
             psu.ConnectionStateChange += s => { lock (states) states.Add(s); };
             try
@@ -94,7 +86,7 @@ namespace BriraDex.Power.Protocol.Tests
         public void InternalSensors_FollowTempFieldsInOrder_AndAThirdFieldIsRefused()
         {
             using var dev = new DeviceUnderTest("EG603");
-            var psu = Connect(dev);
+            var psu = dev.Connect<EG603>();
             try
             {
                 Assert.Equal(new[] { ("Temp GND", 35.2f), ("Temp FLT", 33.8f) }, psu.System.InternalSensors.Select(s => (s.Name, s.Value)));

@@ -9,19 +9,11 @@ namespace BriraDex.Power.Protocol.Tests
 
     public class Egt303Tests
     {
-        private static EGT303 Connect(DeviceUnderTest dev)
-        {
-            var psu = new EGT303();
-            psu.Open(dev.Port);
-            DeviceUnderTest.WaitFor(() => psu.ConnectionState == ConnectionStates.Connected, "EGT303 connected");
-            return psu;
-        }
-
         [Fact]
         public void Job_ConnectsSetsADemandReadsItBackWritesTheSerialAndLogsCsv()
         {
             using var dev = new DeviceUnderTest("EGT303");
-            var psu = Connect(dev);
+            var psu = dev.Connect<EGT303>();
             try
             {
                 Assert.Equal("EGT303", psu.System.SystemType);
@@ -55,7 +47,7 @@ namespace BriraDex.Power.Protocol.Tests
         public void AllFrame_RevisionADecodesSixBlocksIntoTheRightOutputs()
         {
             using var dev = new DeviceUnderTest("EGT303");
-            var psu = Connect(dev);
+            var psu = dev.Connect<EGT303>();
             try
             {
                 var demands = new[] { 1000f, 2000f, 300f, 400f, 0.005f, 2.5f };
@@ -91,7 +83,7 @@ namespace BriraDex.Power.Protocol.Tests
         public void SetCalToConstant_WritesTheOutputsTableAndSavesIt()
         {
             using var dev = new DeviceUnderTest("EGT303");
-            var psu = Connect(dev);
+            var psu = dev.Connect<EGT303>();
             try
             {
                 float[] factory = psu.Beam.GetCalibration();

@@ -9,19 +9,11 @@ namespace BriraDex.Power.Protocol.Tests
 
     public class HpeBeamTests
     {
-        private static HPEBeam Connect(DeviceUnderTest dev)
-        {
-            var psu = new HPEBeam();
-            psu.Open(dev.Port);
-            DeviceUnderTest.WaitFor(() => psu.ConnectionState == ConnectionStates.Connected, "HPEBeam connected");
-            return psu;
-        }
-
         [Fact]
         public void Job_ConnectsSetsBeamAndFilamentReadsThemBackClearsFaultsAndLogsCsv()
         {
             using var dev = new DeviceUnderTest("HPEBeam");
-            var psu = Connect(dev);
+            var psu = dev.Connect<HPEBeam>();
             try
             {
                 Assert.Equal("HPEBeam", psu.System.SystemType);
@@ -66,7 +58,7 @@ namespace BriraDex.Power.Protocol.Tests
         public void Frames_ReadLittleEndianFieldsAfterTheBigEndianHeader()
         {
             using var dev = new DeviceUnderTest("HPEBeam");
-            var psu = Connect(dev);
+            var psu = dev.Connect<HPEBeam>();
             try
             {
                 // ALL2: health values, then settings and temperatures at their offsets.
@@ -105,7 +97,7 @@ namespace BriraDex.Power.Protocol.Tests
         public void Poll_KeepsAValueNotYetTakenByTheUnitWhileAll2ReadsTheOthers()
         {
             using var dev = new DeviceUnderTest("HPEBeam");
-            var psu = Connect(dev);
+            var psu = dev.Connect<HPEBeam>();
             try
             {
                 // The unit refuses a limit above 150 % of B.IMAX, so the value stays unsent.
@@ -129,7 +121,7 @@ namespace BriraDex.Power.Protocol.Tests
         public void BeamVoltageDemand_IsSentNegativeWhateverTheSignGiven()
         {
             using var dev = new DeviceUnderTest("HPEBeam");
-            var psu = Connect(dev);
+            var psu = dev.Connect<HPEBeam>();
             try
             {
                 psu.Beam.PrimaryDemand = 1200f;

@@ -12,14 +12,6 @@ namespace BriraDex.Power.Protocol.Tests
         // What the stand-in's input terminals see, read on its default ranges (10 V, 1 A).
         private const double Volts = 0.51235, Amps = 0.012346;
 
-        private static Keithley2000 Connect(DeviceUnderTest dev)
-        {
-            var meter = new Keithley2000();
-            meter.Open(dev.Port);
-            DeviceUnderTest.WaitFor(() => meter.ConnectionState == ConnectionStates.Connected, "Keithley 2000 connected");
-            return meter;
-        }
-
         private static string Device(Keithley2000 meter, string name)
         {
             return ((Keithley2000System)meter.System).UserProtocol_GetString(name, 500);
@@ -29,7 +21,7 @@ namespace BriraDex.Power.Protocol.Tests
         public void Job_SwitchesModesReadsMeasurementsShowsATwelveCharacterMessageAndLogsCsv()
         {
             using var dev = new DeviceUnderTest("KEITHLEY2000");
-            var meter = Connect(dev);
+            var meter = dev.Connect<Keithley2000>();
             try
             {
                 Assert.Equal("KEITHLEY INSTRUMENTS INC. MODEL 2000", meter.System.SystemType);
@@ -62,7 +54,7 @@ namespace BriraDex.Power.Protocol.Tests
         public void Overflow_IsReportedAsNaN()
         {
             using var dev = new DeviceUnderTest("KEITHLEY2000");
-            var meter = Connect(dev);
+            var meter = dev.Connect<Keithley2000>();
             try
             {
                 meter.Input.RangeVolts = 0.1;
@@ -80,7 +72,7 @@ namespace BriraDex.Power.Protocol.Tests
         public void ModeReadBack_ForcesAnUnknownFunctionBackToVolts()
         {
             using var dev = new DeviceUnderTest("KEITHLEY2000");
-            var meter = Connect(dev);
+            var meter = dev.Connect<Keithley2000>();
             ((Keithley2000System)meter.System).UserProtocol_SetString(":SENS:FUNC", "'RES'", 500);
             DeviceUnderTest.WaitFor(() => meter.Input.Measurment == 4702.81, "ohms reading");
             meter.Close();

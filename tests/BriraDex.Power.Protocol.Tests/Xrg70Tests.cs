@@ -11,19 +11,11 @@ namespace BriraDex.Power.Protocol.Tests
 
     public class Xrg70Tests
     {
-        private static XRG70 Connect(DeviceUnderTest dev)
-        {
-            var psu = new XRG70();
-            psu.Open(dev.Port);
-            DeviceUnderTest.WaitFor(() => psu.ConnectionState == ConnectionStates.Connected, "XRG70 connected");
-            return psu;
-        }
-
         [Fact]
         public void Job_HvOnBeamAndFilamentDemandsReadBackScaledResetAndCsv()
         {
             using var dev = new DeviceUnderTest("XRG70");
-            var psu = Connect(dev);
+            var psu = dev.Connect<XRG70>();
             var debug = new List<string>();
             psu.DebugMessage += m => { lock (debug) debug.Add(m); };
             try
@@ -63,7 +55,7 @@ namespace BriraDex.Power.Protocol.Tests
         public void Scaling_DemandsClampToFullScaleAndCountsReadBackInUnits()
         {
             using var dev = new DeviceUnderTest("XRG70");
-            var psu = Connect(dev);
+            var psu = dev.Connect<XRG70>();
             try
             {
                 psu.Beam.PrimaryDemand = 75000f;            // above 60 kV: sent as FFF
@@ -89,11 +81,11 @@ namespace BriraDex.Power.Protocol.Tests
         public void FilamentEnable_IsActiveLowOnTheWireAndInTheStatusReadAtConnect()
         {
             using var dev = new DeviceUnderTest("XRG70");
-            var psu = Connect(dev);
+            var psu = dev.Connect<XRG70>();
             psu.System.UserProtocol_SetString("E", "0", 500);  // enabled at the unit, not through the library
             psu.Close();
 
-            var again = Connect(dev);
+            var again = dev.Connect<XRG70>();
             try
             {
                 Assert.True(again.Filament.Enable);
