@@ -84,13 +84,8 @@ namespace FTD2XX_NET
         private readonly Queue<byte> rxBuffer = new Queue<byte>();
         private volatile Session session;
         private bool ioError;
-        private uint pendingEvents, eventMask, readTimeout, writeTimeout;
+        private uint pendingEvents, eventMask;
         private EventWaitHandle eventHandle;
-        private uint baudRate;
-        private byte wordLength, stopBits, parity, latency, eventChar, errorChar;
-        private ushort flowControl;
-        private byte xon, xoff;
-        private bool eventCharEnabled, errorCharEnabled;
 
         /// <summary>
         /// Raised with a text describing opens, closes and I/O errors.
@@ -178,7 +173,7 @@ namespace FTD2XX_NET
             {
                 rxBuffer.Clear();
                 ioError = false;
-                pendingEvents = eventMask = readTimeout = writeTimeout = 0;
+                pendingEvents = eventMask = 0;
                 eventHandle = null;
                 session = s;
             }
@@ -233,7 +228,6 @@ namespace FTD2XX_NET
                 session = null;
                 rxBuffer.Clear();
                 eventHandle = null;
-                Monitor.PulseAll(sync);
             }
             // The reader polls with a short timeout, so it sees Stop promptly; it is joined before
             // the files are disposed because a pty read blocked in the kernel is not ended by
@@ -254,54 +248,45 @@ namespace FTD2XX_NET
             Close();
         }
 
-        /// <summary>Records the baud rate (a pty has none to set).</summary>
+        /// <summary>A pty has no line settings: this only checks that the device is open.</summary>
         public FT_STATUS SetBaudRate(uint BaudRate)
         {
-            return Record(() => baudRate = BaudRate);
+            return Opened();
         }
 
-        /// <summary>Records word length, stop bits and parity.</summary>
+        /// <summary>Only checks that the device is open.</summary>
         public FT_STATUS SetDataCharacteristics(byte DataBits, byte StopBits, byte Parity)
         {
-            return Record(() => { wordLength = DataBits; stopBits = StopBits; parity = Parity; });
+            return Opened();
         }
 
-        /// <summary>Records the flow control mode and the XON/XOFF characters.</summary>
+        /// <summary>Only checks that the device is open.</summary>
         public FT_STATUS SetFlowControl(ushort FlowControl, byte Xon, byte Xoff)
         {
-            return Record(() => { flowControl = FlowControl; xon = Xon; xoff = Xoff; });
+            return Opened();
         }
 
-        /// <summary>
-        /// Sets the read timeout in ms (how long Read waits for data when none is buffered;
-        /// 0 means no wait) and records the write timeout.
-        /// </summary>
+        /// <summary>Only checks that the device is open: Read never waits.</summary>
         public FT_STATUS SetTimeouts(uint ReadTimeout, uint WriteTimeout)
         {
-            return Record(() => { readTimeout = ReadTimeout; writeTimeout = WriteTimeout; });
+            return Opened();
         }
 
-        /// <summary>Records the latency timer in ms.</summary>
+        /// <summary>Only checks that the device is open.</summary>
         public FT_STATUS SetLatency(byte Latency)
         {
-            return Record(() => latency = Latency);
+            return Opened();
         }
 
-        /// <summary>Records the event and error characters and whether each is enabled.</summary>
+        /// <summary>Only checks that the device is open.</summary>
         public FT_STATUS SetCharacters(byte EventChar, bool EventCharEnable, byte ErrorChar, bool ErrorCharEnable)
         {
-            return Record(() => { eventChar = EventChar; eventCharEnabled = EventCharEnable; errorChar = ErrorChar; errorCharEnabled = ErrorCharEnable; });
+            return Opened();
         }
 
-        private FT_STATUS Record(Action store)
+        private FT_STATUS Opened()
         {
-            lock (sync)
-            {
-                if (session == null)
-                    return FT_STATUS.FT_DEVICE_NOT_OPENED;
-                store();
-                return FT_STATUS.FT_OK;
-            }
+            return session != null ? FT_STATUS.FT_OK : FT_STATUS.FT_DEVICE_NOT_OPENED;
         }
 
         /// <summary>
@@ -354,8 +339,7 @@ namespace FTD2XX_NET
         }
 
         /// <summary>
-        /// Takes up to numBytesToRead buffered bytes into dataBuffer from index 0. When none are
-        /// buffered it waits up to the read timeout for some to arrive.
+        /// Takes up to numBytesToRead buffered bytes into dataBuffer from index 0, without waiting.
         /// </summary>
         public FT_STATUS Read(byte[] dataBuffer, uint numBytesToRead, ref uint numBytesRead)
         {
@@ -365,16 +349,6 @@ namespace FTD2XX_NET
             lock (sync)
             {
                 FT_STATUS st = State();
-                if (st == FT_STATUS.FT_OK && rxBuffer.Count == 0 && numBytesToRead > 0 && readTimeout > 0)
-                {
-                    DateTime deadline = DateTime.UtcNow.AddMilliseconds(readTimeout);
-                    TimeSpan left;
-                    while (st == FT_STATUS.FT_OK && rxBuffer.Count == 0 && (left = deadline - DateTime.UtcNow) > TimeSpan.Zero)
-                    {
-                        Monitor.Wait(sync, left);
-                        st = State();
-                    }
-                }
                 if (st != FT_STATUS.FT_OK)
                     return st;
                 while (numBytesRead < numBytesToRead && rxBuffer.Count > 0)
@@ -499,7 +473,6 @@ namespace FTD2XX_NET
                     pendingEvents |= FT_EVENTS.FT_EVENT_RXCHAR;
                     if ((eventMask & FT_EVENTS.FT_EVENT_RXCHAR) != 0)
                         signal = eventHandle;
-                    Monitor.PulseAll(sync);
                 }
                 signal?.Set();
             }
@@ -515,7 +488,6 @@ namespace FTD2XX_NET
                 if (s.Stop || session != s)
                     return;
                 ioError = true;
-                Monitor.PulseAll(sync);
             }
             Debug("I/O error on " + s.Path + ": " + message);
         }

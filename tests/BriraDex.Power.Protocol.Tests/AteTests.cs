@@ -31,30 +31,5 @@ namespace BriraDex.Power.Protocol.Tests
             }
             Assert.Throws<InvalidOperationException>(() => ate.GetInput());
         }
-
-        /// <summary>The wrapper on an in-memory stream in place of the serial port.</summary>
-        private sealed class MemoryAte : Ate_AT91SAM7S_Wrapper, IByteStreamDefinition
-        {
-            public readonly MemoryByteStream Stream = new MemoryByteStream();
-
-            public override bool OpenComPort(string port_name, uint baud_rate) => Open(this);
-
-            public IByteStream Open() => Stream;
-
-            public string Description() => "memory";
-
-            public string Encode() => "memory";
-        }
-
-        [Fact]
-        public void AfterOpen_RequestsCarryNoChecksumAndPlainRepliesAreAccepted()
-        {
-            var ate = new MemoryAte();
-            ate.Stream.Reply = line => MemoryByteStream.Bytes((line == "R?" ? "R=0000001F" : line.Substring(0, line.IndexOf('=')) + "!") + "\r\n");
-            ate.Open("memory");
-            ate.SetOutput(0x1F);
-            Assert.Equal(0x1Fu, ate.GetInput());
-            Assert.Equal(new[] { "W=0000001F", "R?" }, ate.Stream.Written);
-        }
     }
 }

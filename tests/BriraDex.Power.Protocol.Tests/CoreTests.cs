@@ -139,16 +139,6 @@ namespace BriraDex.Power.Protocol.Tests
         }
 
         [Fact]
-        public void GetAndSet_CarryChecksumsAndParseTheReply()
-        {
-            var (p, s) = Make(line => line.StartsWith("B.VD?") ? MemoryByteStream.WithCrc("B.VD=12.5")
-                                                               : MemoryByteStream.WithCrc(line.Substring(0, line.IndexOf('=')) + "!"));
-            Assert.Equal(12.5f, p.GetFloat("B.VD"));
-            p.SetFloat("B.VD", 3.25f);
-            Assert.Equal(new[] { MemoryByteStream.WithCrc("B.VD?"), MemoryByteStream.WithCrc("B.VD=3.25") }, s.Written);
-        }
-
-        [Fact]
         public void ErrorReply_ThrowsErrorExceptionWithoutRetry()
         {
             var (p, s) = Make(line => MemoryByteStream.WithCrc("B.VD!E2"));

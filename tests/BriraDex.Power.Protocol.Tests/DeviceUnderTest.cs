@@ -59,6 +59,11 @@ namespace BriraDex.Power.Protocol.Tests
         {
             try { socat.Kill(true); socat.WaitForExit(5000); } catch (InvalidOperationException) { }
             try { Directory.Delete(dir, true); } catch (IOException) { }
+            lock (env_lock)
+            {
+                string[] ports = Environment.GetEnvironmentVariable("FTD2XX_PORTS").Split(':');
+                Environment.SetEnvironmentVariable("FTD2XX_PORTS", string.Join(":", Array.FindAll(ports, p => p != Port)));
+            }
         }
     }
 }

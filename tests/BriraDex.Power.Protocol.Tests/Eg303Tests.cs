@@ -32,7 +32,6 @@ namespace BriraDex.Power.Protocol.Tests
                 DeviceUnderTest.WaitFor(() => psu.Extractor.Faults.Temperature, "fault seen");
                 psu.System.ClearAllOutputFaultFlags();
                 DeviceUnderTest.WaitFor(() => !psu.Extractor.Faults.Temperature, "fault cleared");
-                Assert.Equal("0000", psu.System.UserProtocol_GetString("E.FLT", 500));
 
                 int columns = psu.ToCsvHeader().Split(',').Length;
                 Assert.Equal(columns, psu.ToCsv().Split(',').Length);

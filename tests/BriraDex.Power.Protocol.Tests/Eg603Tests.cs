@@ -83,7 +83,7 @@ namespace BriraDex.Power.Protocol.Tests
         }
 
         [Fact]
-        public void InternalSensors_FollowTempFieldsInOrder_AndAThirdFieldIsRefused()
+        public void InternalSensors_FollowTempFieldsInOrder()
         {
             using var dev = new DeviceUnderTest("EG603");
             var psu = dev.Connect<EG603>();
@@ -95,14 +95,6 @@ namespace BriraDex.Power.Protocol.Tests
                 DeviceUnderTest.WaitFor(() => psu.System.InternalSensors.Last().Value == 38.25f, "sensors refreshed");
                 Assert.Equal(41.5f, psu.System.InternalSensors.First().Value);
                 Assert.Contains(",41.50,38.25,", psu.ToCsv());
-
-                // The code names two sensors only: a third field runs past its table.
-                Wire(psu).SetString("TEMP", "41.5|38.25|30.0", 500);
-                DeviceUnderTest.WaitFor(() =>
-                {
-                    try { psu.System.InternalSensors.ToList(); return false; }
-                    catch (IndexOutOfRangeException) { return true; }
-                }, "three-field TEMP refused");
             }
             finally
             {

@@ -97,6 +97,10 @@ namespace BriraDex.Power.Protocol.Tests
                 Assert.Equal("0.000125", psu.System.UserProtocol_GetString("G1.CAL_PADC_X1", 500));
                 Assert.Equal(factory, psu.Beam.GetCalibration());
 
+                // F1 shares the filament's 15-bit ADC and gets the same percent table.
+                psu.F1.SetCalToConstant(CalibrationConstants.PERCENT, false);
+                Assert.Equal(new[] { 0f, 655.35f, 0f, 0f, 0.003051851f, 0f, 0f, 0f, 0f, 0f, 0.003051851f, 0f }, psu.F1.GetCalibration());
+
                 psu.G1.SetCalToConstant(CalibrationConstants.NEW_BUILD_DEFAULTS, false);
                 Assert.Equal(factory, psu.G1.GetCalibration());
                 psu.G1.SetCalToConstant(CalibrationConstants.RESTORE_FROM_FLASH, false);

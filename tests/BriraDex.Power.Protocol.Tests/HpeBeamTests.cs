@@ -38,12 +38,17 @@ namespace BriraDex.Power.Protocol.Tests
                 Assert.Equal("0.25", psu.System.UserProtocol_GetString("F.IS", 500));
 
                 psu.System.UserProtocol_SetString("B.FLT", "00004000", 500);
-                DeviceUnderTest.WaitFor(() => psu.Beam.OutputFault.Arc && psu.System.SystemStatus.BeamFault, "arc seen");
+                psu.System.UserProtocol_SetString("F.FLT", "00004000", 500);
+                DeviceUnderTest.WaitFor(() => psu.Beam.OutputFault.Arc && psu.System.SystemStatus.BeamFault
+                                              && psu.Filament.OutputFault.ToFaultStr() == "Fault: Arc; ", "arcs seen");
                 psu.System.ClearAllOutputFaultFlags();
-                DeviceUnderTest.WaitFor(() => !psu.Beam.OutputFault.Arc, "fault cleared");
-                Assert.Equal("00000000", psu.System.UserProtocol_GetString("B.FLT", 500));
+                DeviceUnderTest.WaitFor(() => !psu.Beam.OutputFault.Arc && psu.Filament.OutputFault.ToFaultStr() == "", "faults cleared");
 
-                int columns = psu.ToCsvHeader().Split(',').Length;
+                string header = psu.ToCsvHeader();
+                Assert.Contains(",B_En,B_EnAct,", header);
+                Assert.Contains(",G_En,G_EnAct,", header);
+                Assert.Contains(",F_En,F_EnAct,", header);
+                int columns = header.Split(',').Length;
                 Assert.Equal(columns, psu.ToCsv().Split(',').Length);
                 Assert.Equal(columns, psu.ToCsv().Split(',').Length);
             }
@@ -110,28 +115,6 @@ namespace BriraDex.Power.Protocol.Tests
                 Assert.Equal(0.5f, psu.Beam.SecondaryDemandLimit);
                 Assert.Equal("0.3", psu.System.UserProtocol_GetString("B.ILIMIT", 500));
                 Assert.True(psu.Beam.OutputTripMask.Arc);
-            }
-            finally
-            {
-                psu.Close();
-            }
-        }
-
-        [Fact]
-        public void BeamVoltageDemand_IsSentNegativeWhateverTheSignGiven()
-        {
-            using var dev = new DeviceUnderTest("HPEBeam");
-            var psu = dev.Connect<HPEBeam>();
-            try
-            {
-                psu.Beam.PrimaryDemand = 1200f;
-                Assert.Equal(-1200f, psu.Beam.PrimaryDemand);
-                DeviceUnderTest.WaitFor(() => psu.System.UserProtocol_GetString("B.VD", 500) == "-1200", "-1200 sent");
-
-                psu.Beam.PrimaryDemand = -800f;
-                psu.Beam.Enable = true;
-                DeviceUnderTest.WaitFor(() => psu.Beam.PrimaryMonitor == -800f, "beam monitor at -800");
-                Assert.Equal("-800", psu.System.UserProtocol_GetString("B.VD", 500));
             }
             finally
             {

@@ -59,8 +59,7 @@ namespace BriraDex.Power.Protocol.EGT303.V1
             G2_internal = new VoltageOutput_EGT303(System_internal.GetDevice(), System_internal, "G2", "G2_COLL",   "GROUNDED", VOLTS_ADC10_3300mV, PERCENT_ADC10);
             G3_internal = new VoltageOutput_EGT303(System_internal.GetDevice(), System_internal, "G3", "G3_PHOTO",  "GROUNDED", VOLTS_PADC15_4096mV__SADC10_3300mV, PERCENT_PADC15__SADC10);
 
-            // F1 passes the volts table for both scale arguments, unlike the other outputs.
-            F1_internal = new CurrentOutput_EGT303(System_internal.GetDevice(), System_internal, "F1", "F1_BIAS",  "FLOATING", VOLTS_ADC15_4096mV, VOLTS_ADC15_4096mV);
+            F1_internal = new CurrentOutput_EGT303(System_internal.GetDevice(), System_internal, "F1", "F1_BIAS",  "FLOATING", VOLTS_ADC15_4096mV, PERCENT_ADC15);
             Filament_internal = new CurrentOutput_EGT303(System_internal.GetDevice(), System_internal, "H", "FILAMENT", "FLOATING", VOLTS_ADC15_4096mV, PERCENT_ADC15);
         }
 

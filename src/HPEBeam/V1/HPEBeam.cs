@@ -476,8 +476,7 @@ namespace BriraDex.Power.Protocol.HPEBeam.V1
 
         public override string ToString()
         {
-            // Arc is tagged here but has no text in ToFaultStr. interfaceWithHvOn and the
-            // comms-lost bits add no tag.
+            // interfaceWithHvOn and the comms-lost bits add no tag.
             return (((Arc) ? "ARC," : ",") + ((FilamentOpenCircuit) ? "FIL_OC," : ",") + ((InterlockOpen) ? "ILOCK," : ",") + ((OverTemperature) ? "OVR_TEMP," : ",") + ((FanFail) ? "FAN_FAIL," : ",") + ((Overload_48V || PowerRailFail) ? "HARWARE_FAIL," : ",")).TrimEnd(',');
         }
 
@@ -494,6 +493,8 @@ namespace BriraDex.Power.Protocol.HPEBeam.V1
                 res += "Fan fail; ";
             if (filamentOpenCircuit)
                 res += "Filament open circuit; ";
+            if (arc)
+                res += "Arc; ";
             if (overload_48V)
                 res += "48V current overload; ";
             if (interfaceWithHvOn)

@@ -101,8 +101,8 @@ namespace BriraDex.Power.Protocol.HPEBeam.V1
                 //04..07
                 flags = BitConverterLittleEndian.ToUInt32(d, i);
                 i+=4;
-                // Offsets 3 to 6. Beam fields follow from offset 7, grid from 31 and filament from
-                // 39, so the block is 55 bytes long.
+                // Offsets 3 to 6. Beam fields follow from offset 7, grid from 27 and filament from
+                // 35, so the block is 51 bytes long.
                 System_internal.systemStatus.RefreshWith(new HPEBeam_SystemStatus(flags));
 
                 // Each output's timestamp comes from the local GetTimestamp call, not from the

@@ -371,7 +371,7 @@ namespace BriraDex.Power.Protocol.HPEBeam.V1
         public String ToCsvHeader()
         {
             StringBuilder sb = new StringBuilder(100, 1000);
-            sb.Append(prefix + "_En,_EnAct,");
+            sb.Append(prefix + "_En," + prefix + "_EnAct,");
             sb.Append(OutputStatus.ToCsvHeader(prefix) + ",");
             sb.Append(prefix + "_PriDem,");
             sb.Append(prefix + "_SecDem,");
@@ -525,7 +525,7 @@ namespace BriraDex.Power.Protocol.HPEBeam.V1
         public String ToCsvHeader()
         {
             StringBuilder sb = new StringBuilder(100, 1000);
-            sb.Append(prefix + "_En,_EnAct,");
+            sb.Append(prefix + "_En," + prefix + "_EnAct,");
             sb.Append(OutputStatus.ToCsvHeader(prefix) + ",");
             sb.Append(prefix + "_PriMon,");
             sb.Append(prefix + "_Temp,");
@@ -649,7 +649,7 @@ namespace BriraDex.Power.Protocol.HPEBeam.V1
         public String ToCsvHeader()
         {
             StringBuilder sb = new StringBuilder(100, 1000);
-            sb.Append(prefix + "_En,_EnAct,");
+            sb.Append(prefix + "_En," + prefix + "_EnAct,");
             sb.Append(OutputStatus.ToCsvHeader(prefix) + ",");
             sb.Append(prefix + "_PriDem,");
             sb.Append(prefix + "_PriAct,");
