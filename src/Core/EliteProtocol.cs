@@ -87,6 +87,7 @@ class EliteProtocol : FennovanProtocol {
 
     public void Close() {
         packet_stream.Close();
+        exchg_signal.Dispose();
     }
 
     private object exchg_lock;
@@ -202,7 +203,7 @@ class EliteProtocol : FennovanProtocol {
 
     /// <summary>
     /// Same rules as CheckSpecialOpResponse but matches any control value and does not check a
-    /// command echo.
+    /// command echo; an error reply always throws, since the caller reads byte 2 of the reply.
     /// </summary>
     private void CheckRelaxedResponse(byte [] rsp, ControlField expected, int min_length) {
         if (rsp == null) throw makeTimeout();
@@ -213,7 +214,7 @@ class EliteProtocol : FennovanProtocol {
 
         if (cf == ControlField.Operation) {// error response
             ErrorCode e = (ErrorCode)((rsp_length >= 3) ? rsp[2] : 0);
-            if (min_length != 3 || e != ErrorCode.NoError) throw makeError(e);
+            throw makeError(e);
         } else if (cf == expected) { // response
             if (rsp_length < min_length) throw BadResponse();
         } else {

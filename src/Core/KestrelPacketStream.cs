@@ -187,7 +187,7 @@ namespace BriraDex.Power.Protocol.Core
                 {
                     // Leftover bytes start a 200 ms timer. Its expiry drops them, so one corrupt
                     // length byte cannot stall reception forever.
-                    if (n > 0)
+                    if (rx_end > rx_offset)
                     {
                         rx_in_packet = true;        // No longer counting bytes
                         rx_timer.Change(200, -1); // Expect more data within 200 milliseconds
@@ -226,6 +226,9 @@ namespace BriraDex.Power.Protocol.Core
 
         public override void Close()
         {
+            byte_stream.DisconnectEvent -= this.ByteStreamDisconnect;
+            byte_stream.ReadReadyEvent -= this.ByteStreamReady;
+            rx_timer.Dispose();
             byte_stream.Close();
         }
     }

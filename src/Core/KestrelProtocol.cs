@@ -438,9 +438,9 @@ namespace BriraDex.Power.Protocol.Core
             cmd[0] = 1;
             cmd[2] = (byte) CommandValue.DeviceInformation;
 
-            // Byte 8 holds the firmware revision and byte 9 the build code, so at least 10 bytes
-            // are required.
-            byte[] resp = this.ExchangeAndCheck(cmd, 10, Attempts, TimeoutMs);
+            // Byte 5 holds the firmware revision, byte 6 the build code and byte 7 the text
+            // length, so at least 8 bytes are required.
+            byte[] resp = this.ExchangeAndCheck(cmd, 8, Attempts, TimeoutMs);
 
             // Response format
             // PktAddr, PktLen, PktCommand
@@ -495,8 +495,8 @@ namespace BriraDex.Power.Protocol.Core
 
             // Two letters in both codes from manufacturer 7 are treated as a development build,
             // and the description then starts at byte 8.
-            byte fwCode = resp[8];
-            byte fwBuildCode = resp[9];
+            byte fwCode = resp[5];
+            byte fwBuildCode = resp[6];
             {
                 // Try to figure out if this is a development build
                 if (resp[3] == 7 && ASCII.isLetter(fwCode) && ASCII.isLetter(fwBuildCode))
@@ -519,11 +519,11 @@ namespace BriraDex.Power.Protocol.Core
                     }
                     result.FirmwareRevision = s;
 
-                    // Build code 1 marks a release build, whose text follows from byte 10.
+                    // Build code 1 marks a release build, whose text follows from byte 8.
                     if(fwBuildCode == (byte)1)
                     {
                         // Readable ASCII string
-                        s = ensurePrintable(resp, 10,  resp.Length - 10);
+                        s = ensurePrintable(resp, 8,  resp.Length - 8);
                     }
                     else
                     {

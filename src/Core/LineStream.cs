@@ -97,7 +97,7 @@ namespace BriraDex.Power.Protocol.Core
 
             set
             {
-                SetMode(value, null);
+                SetMode(value);
             }
         }
 
@@ -121,8 +121,7 @@ namespace BriraDex.Power.Protocol.Core
             rx_queue =new Queue<byte[]>();
             rx_lock = new object();
 
-            // This sets tx_eol to CR LF. Write always appends CR LF whenever tx_eol is not null,
-            // whatever bytes it holds.
+            // This sets tx_eol to CR LF, which Write appends to every line.
             SetMode(ModeSelect.Normal);
 
             byte_stream.ReadReadyEvent +=new Action(ByteStreamReady);
@@ -139,7 +138,7 @@ namespace BriraDex.Power.Protocol.Core
 
         /// <summary>
         /// This only validates and stores the mode, leaving tx_eol untouched. The Mode setter goes
-        /// through SetMode(value, null), which clears tx_eol, so Write then sends no line end.
+        /// through SetMode(value), so Normal mode keeps its CR LF line end.
         /// </summary>
         protected void SetModeOnly(ModeSelect NewMode)
         {
@@ -422,20 +421,19 @@ namespace BriraDex.Power.Protocol.Core
                             }
                             break;
 
-                        // The count is tested before the byte is consumed. With bytes_to_read = 2,
-                        // two payload bytes are taken, and the third byte goes back to READ_ASCII
-                        // without being examined as text. Payload bytes may be any value,
-                        // including CR, LF or '^'.
+                        // The count is tested after the byte is consumed. With bytes_to_read = 2,
+                        // two payload bytes are taken, and the third byte is examined as text in
+                        // READ_ASCII, so a line end right after the payload ends the line. Payload
+                        // bytes may be any value, including CR, LF or '^'.
                         case parsestateEnum.READ_BINARY_GETBUFF:
                            
-                            if (bytes_to_read == 0 )
+                            if (--bytes_to_read == 0 )
                             {
                                 next_state = parsestateEnum.READ_ASCII;
                             }
                             
                             else
                             {
-                                bytes_to_read--;
                                 next_state = parsestateEnum.READ_BINARY_GETBUFF;
                             }
                             break;
@@ -545,17 +543,15 @@ namespace BriraDex.Power.Protocol.Core
 
         public void Write(byte[] str, int offset, int count)
         {
-            // The bytes appended are always CR LF, whatever tx_eol holds, as long as it is not
-            // null.
+            // The bytes appended are those tx_eol holds, as long as it is not null.
             if (tx_eol != null)
             {
-                byte[] buffer = new byte[count + 2];
+                byte[] buffer = new byte[count + tx_eol.Length];
 
                 Buffer.BlockCopy(str, offset, buffer, 0, count);
-                buffer[count] = CR;
-                buffer[count + 1] = LF;
+                Buffer.BlockCopy(tx_eol, 0, buffer, count, tx_eol.Length);
 
-                byte_stream.Write(buffer, 0, count + 2);
+                byte_stream.Write(buffer, 0, buffer.Length);
             }
             else
             {

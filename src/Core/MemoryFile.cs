@@ -55,7 +55,7 @@ namespace BriraDex.Power.Protocol.Core
             public void Load(string filename, MemoryImage image)
             {
                 image.ClearImage();
-                using (FileStream stream = new FileStream(filename, FileMode.Open))
+                using (FileStream stream = new FileStream(filename, FileMode.Open, FileAccess.Read))
                 {
                     using (BinaryReader reader = new BinaryReader(stream))
                     {

@@ -148,6 +148,7 @@ namespace BriraDex.Power.Protocol.Core
             // List.Sort is not stable, so ties in length keep no guaranteed alphabetical order
             // from the first sort.
             com_ports.Sort((s1, s2) => s1.Name.Length.CompareTo(s2.Name.Length));
+            new_ftdi.Dispose();
             return com_ports.ToArray();
         }
 
@@ -171,8 +172,9 @@ namespace BriraDex.Power.Protocol.Core
 
                         // The device is opened by serial number because that is the identifier the
                         // FTDI driver addresses; the port name only selects which serial number to
-                        // use.
-                        OpenBySerialNumber(port.Serial);
+                        // use. A device whose configuration fails is closed again.
+                        if (!OpenBySerialNumber(port.Serial))
+                            _ftdi.Close();
                         if (_ftdi.IsOpen)
                         {
                             uint junk_count = 0;

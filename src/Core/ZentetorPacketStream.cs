@@ -129,7 +129,7 @@ class ZentetorPacketStream : DataStream {
 
 		case 253:
 			rx_packet.Add(byte_val);
-			if (byte_val > 0xA0) {
+			if (byte_val >= 0xA0) {
 				parseState = 6;
 				return;
 			} else {

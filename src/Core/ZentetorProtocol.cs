@@ -274,10 +274,13 @@ namespace BriraDex.Power.Protocol.Core
             TimeSpan elapsed = DateTime.Now - PsuStartTime;
             string str2 = string.Format("|{0:000000.000}|{1} {2}", (DateTime.Now - PsuStartTime).TotalSeconds, str, BitConverter.ToString(buf));
             // The count is checked before the enqueue, so the queue holds up to QUEUE_SIZE + 1
-            // (21) entries.
-            if (message_log.Count > QUEUE_SIZE)
-                message_log.Dequeue();
-            message_log.Enqueue(str2);
+            // (21) entries. The queue is locked because exchanges log outside exchg_lock.
+            lock (message_log)
+            {
+                if (message_log.Count > QUEUE_SIZE)
+                    message_log.Dequeue();
+                message_log.Enqueue(str2);
+            }
             _logger.Trace(elapsed.TotalSeconds, str2);
         }
 
@@ -289,8 +292,11 @@ namespace BriraDex.Power.Protocol.Core
             sb.AppendLine("LogProtocolBuffer:" + str);
             // Dumping the buffer empties it, so each warning shows only the traffic since the
             // previous dump.
-            while (message_log.Count > 0)
-                sb.AppendLine(message_log.Dequeue());
+            lock (message_log)
+            {
+                while (message_log.Count > 0)
+                    sb.AppendLine(message_log.Dequeue());
+            }
             double time = (DateTime.Now - PsuStartTime).TotalSeconds;
             _logger.Warning(time, sb.ToString());
         }
@@ -465,7 +471,7 @@ namespace BriraDex.Power.Protocol.Core
             request[1] = 0;
             request[2] = 0;
             // send it
-            byte[] response = ExchangeAndCheck(request);
+            byte[] response = ExchangeAndCheck(request, Attempts, TimeoutMs);
             // Should have no trailing data at all.
             int res_count = response.Length;
             return response;
@@ -527,7 +533,7 @@ namespace BriraDex.Power.Protocol.Core
             request[1] = 0;
             request[2] = 0;
             // send it
-            byte[] response = ExchangeAndCheck(request);
+            byte[] response = ExchangeAndCheck(request, Attempts, TimeoutMs);
 
             // there's no reason not to return this information
             DeviceInformation di = new DeviceInformation();
@@ -593,7 +599,7 @@ namespace BriraDex.Power.Protocol.Core
             request[1] = 0;
             request[2] = 0;
             // send it
-            byte[] response = ExchangeAndCheck(request);
+            byte[] response = ExchangeAndCheck(request, Attempts, TimeoutMs);
 
             SetPoints sp;
             // The reply holds twelve big-endian floats after the opcode. The sixth is a wobble
@@ -643,7 +649,7 @@ namespace BriraDex.Power.Protocol.Core
             request[1] = 0;
             request[2] = 0;
             // send it
-            byte[] response = ExchangeAndCheck(request);
+            byte[] response = ExchangeAndCheck(request, Attempts, TimeoutMs);
             // The length check only guards the A5 test that follows. The field reads below assume
             // the full reply length, and a short reply fails inside ByteOrdering.
             if (response.Length < 10)
@@ -791,7 +797,7 @@ namespace BriraDex.Power.Protocol.Core
             request[1] = 0;
             request[2] = 0;
             // send it
-            byte[] response = ExchangeAndCheck(request);
+            byte[] response = ExchangeAndCheck(request, Attempts, TimeoutMs);
             if (response.Length < 10) {
                 string em = "GetStatus4:InvalidRelpy = " + BitConverter.ToString(response);
                 LogProtocolBuffer(em);

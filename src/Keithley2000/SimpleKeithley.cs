@@ -1,5 +1,6 @@
 using BriraDex.Power.Protocol.Core;
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -162,7 +163,7 @@ namespace BriraDex.Power.Protocol.Keithley2000 {
             // A reply that cannot be parsed is reported through ReceivedFault and gives NaN rather
             // than an exception.
             try {
-                value = Convert.ToDouble(resultstring);
+                value = Convert.ToDouble(resultstring, CultureInfo.InvariantCulture);
             }
             catch (Exception ex) {
                 Protocol_ReceivedFaulty("Conversion error:" + ex.Message);

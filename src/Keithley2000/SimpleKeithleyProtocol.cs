@@ -1,5 +1,6 @@
 using BriraDex.Power.Protocol.Core;
 using System;
+using System.Globalization;
 using System.Text;
 
 namespace BriraDex.Power.Protocol.Keithley2000 {
@@ -186,7 +187,7 @@ namespace BriraDex.Power.Protocol.Keithley2000 {
 
 
         public void SetNumber(string PName, double Value, int Timeout = -1, int Retries = -1) {
-            SetParameter(PName, Value.ToString(), Timeout, Retries);
+            SetParameter(PName, Value.ToString(CultureInfo.InvariantCulture), Timeout, Retries);
         }
 
 
@@ -214,7 +215,7 @@ namespace BriraDex.Power.Protocol.Keithley2000 {
 
         public double GetNumber(string PName, int Timeout = -1, int Retries = -1) {
             string value = GetString(PName, Timeout, Retries);
-            try {return Convert.ToDouble(value);}
+            try {return Convert.ToDouble(value, CultureInfo.InvariantCulture);}
             catch { throw new FormatException("double", value); }
         }
 

@@ -1,10 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
 using BriraDex.Power.Protocol.Core;
 using BriraDex.Power.Protocol.Core.V1;
+using BriraDex.Power.Protocol.Core.V1.ArcCapture;
 using Xunit;
 
 namespace BriraDex.Power.Protocol.Tests
@@ -205,6 +209,18 @@ namespace BriraDex.Power.Protocol.Tests
         }
 
         [Fact]
+        public void Write_AppendsTheConfiguredLineEnd()
+        {
+            var stream = new MemoryByteStream();
+            var lines = new LineStream(stream);
+            lines.SetMode(LineStream.ModeSelect.Normal, new byte[] { 0x04 });
+            lines.Write(MemoryByteStream.Bytes("X?"));
+            lines.Mode = LineStream.ModeSelect.Normal;      // back to CR LF
+            lines.Write(MemoryByteStream.Bytes("Y?"));
+            Assert.Equal("X?\u0004Y?\r\n", stream.Sent.ToString());
+        }
+
+        [Fact]
         public void ReadReturnsALineThatItsOwnByteReadCompletes()
         {
             // The bytes' ready event was spent while the reader was busy: Read must not leave the
@@ -226,6 +242,55 @@ namespace BriraDex.Power.Protocol.Tests
             stream.Feed(MemoryByteStream.Bytes("ALL=^\u0000\u0002\r\n#12\r\nN=1\r\n"));
             Assert.Equal("ALL=^\u0000\u0002\r\n#12", Encoding.Latin1.GetString(lines.Read()));
             Assert.Equal("N=1", Encoding.Latin1.GetString(lines.Read()));
+
+            // A line end right after the payload ends the line.
+            stream.Feed(MemoryByteStream.Bytes("ALL=^\u0000\u0001z\nN=2\n"));
+            Assert.Equal("ALL=^\u0000\u0001z", Encoding.Latin1.GetString(lines.Read()));
+            Assert.Equal("N=2", Encoding.Latin1.GetString(lines.Read()));
+        }
+    }
+
+    public class ArcRecordTests
+    {
+        [Fact]
+        public void ToCsv_SeparatesTheCountAndWritesPointDecimalsInAnyCulture()
+        {
+            CultureInfo saved = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = DeviceUnderTest.CommaDecimal();
+            try
+            {
+                var arc = new Arc { Output = "EXTRACTOR", IsFirst = true, Samples = new[] { new MonitorSample(-0.02, 2000.5f, 1.5e-5f) } };
+                string csv = new ArcRecord { Timestamp = 1.25, Count = 7, Arcs = new[] { arc } }.ToCsv();
+                Assert.Equal("1.25,7,First:,EXTRACTOR,EXTRACTOR,IsFirst,,-0.02,2000.5,1.5E-05,," + Environment.NewLine, csv);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = saved;
+            }
+        }
+    }
+
+    public class MemoryFileTests
+    {
+        [Fact]
+        public void LoadBinaryFile_ReadsAFileThatCannotBeWritten()
+        {
+            string path = Path.GetTempFileName();
+            File.WriteAllBytes(path, new byte[] { 1, 2, 3 });
+            // Read-only for other users; immutable (chattr +i) for root as well.
+            File.SetUnixFileMode(path, UnixFileMode.UserRead);
+            Process.Start("chattr", "+i " + path).WaitForExit();
+            try
+            {
+                var image = new MemoryFile();
+                image.LoadBinaryFile(path);
+                Assert.Equal(3u, image.Size);
+            }
+            finally
+            {
+                Process.Start("chattr", "-i " + path).WaitForExit();
+                File.Delete(path);
+            }
         }
     }
 }

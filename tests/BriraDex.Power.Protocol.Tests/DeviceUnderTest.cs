@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Threading;
 using BriraDex.Power.Protocol.Core.V1;
@@ -53,6 +54,29 @@ namespace BriraDex.Power.Protocol.Tests
         public static void WaitFor(Func<bool> condition, string what, int ms = 15000)
         {
             Assert.True(SpinWait.SpinUntil(condition, ms), "Timed out: " + what);
+        }
+
+        /// <summary>
+        /// Reboots the supply and waits until its polling thread has reconnected and read it again.
+        /// </summary>
+        public static void RebootReconnects(PowerSupply psu, Action reboot)
+        {
+            bool reconnecting = false;
+            psu.ConnectionStateChange += s => reconnecting |= s == ConnectionStates.Connecting;
+            reboot();
+            WaitFor(() => reconnecting, "reconnect after the reboot");
+            WaitFor(() => psu.ConnectionState == ConnectionStates.Connected, "connected after the reboot");
+        }
+
+        /// <summary>
+        /// A culture that writes decimals with a comma and groups thousands with a point.
+        /// </summary>
+        public static CultureInfo CommaDecimal()
+        {
+            var culture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            culture.NumberFormat.NumberDecimalSeparator = ",";
+            culture.NumberFormat.NumberGroupSeparator = ".";
+            return culture;
         }
 
         public void Dispose()

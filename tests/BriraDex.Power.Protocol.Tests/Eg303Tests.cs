@@ -33,6 +33,9 @@ namespace BriraDex.Power.Protocol.Tests
                 psu.System.ClearAllOutputFaultFlags();
                 DeviceUnderTest.WaitFor(() => !psu.Extractor.Faults.Temperature, "fault cleared");
 
+                // A calibration array shorter than twelve entries reaches the caller as an error.
+                Assert.Throws<IndexOutOfRangeException>(() => psu.Beam.SetCalibration_WithStoreOption(new[] { float.NaN }, true));
+
                 int columns = psu.ToCsvHeader().Split(',').Length;
                 Assert.Equal(columns, psu.ToCsv().Split(',').Length);
                 Assert.Equal(columns, psu.ToCsv().Split(',').Length);
@@ -99,7 +102,7 @@ namespace BriraDex.Power.Protocol.Tests
         }
 
         [Fact]
-        public void Reset_MakesTheUnitReconnect()
+        public void ResetAndReboot_MakeTheUnitReconnect()
         {
             using var dev = new DeviceUnderTest("EG303");
             var psu = dev.Connect<EG303>();
@@ -111,6 +114,7 @@ namespace BriraDex.Power.Protocol.Tests
                 psu.System.ResetOutputs();
                 DeviceUnderTest.WaitFor(() => { lock (states) return states.SequenceEqual(new[] { ConnectionStates.Connecting, ConnectionStates.Connected }); }, "reconnect");
                 Assert.Equal("NEW-SERIAL", psu.System.SerialNumber);
+                DeviceUnderTest.RebootReconnects(psu, psu.System.Reboot);
             }
             finally
             {

@@ -40,6 +40,7 @@ namespace BriraDex.Power.Protocol.Tests
                 psu.Beam.PrimaryDemand = 1500f;
                 DeviceUnderTest.WaitFor(() => psu.Beam.PrimaryMonitor == 1500f, "next demand taken");
 
+                DeviceUnderTest.RebootReconnects(psu, psu.System.Reboot);
                 int columns = psu.ToCsvHeader().Split(',').Length;
                 Assert.Equal(columns, psu.ToCsv().Split(',').Length);
             }
@@ -117,6 +118,12 @@ namespace BriraDex.Power.Protocol.Tests
 
                 psu.Extractor.SetCalibrationNewBuildDefault();
                 Assert.Equal("655.35", psu.System.UserProtocol_GetString("E.CAL_PDAC_X1", 500));
+
+                // Failures reach the caller: a short array, and commands the unit never answers.
+                Assert.Throws<IndexOutOfRangeException>(() => psu.Extractor.SetCalibration(new[] { float.NaN }));
+                dev.Dispose();
+                Assert.Throws<Core.FennovanProtocol.TimeoutException>(() => psu.Extractor.SetCalibrationLoadFromFlash());
+                Assert.Throws<Core.FennovanProtocol.TimeoutException>(() => psu.Extractor.SetCalibrationNewBuildDefault());
             }
             finally
             {

@@ -37,6 +37,7 @@ namespace BriraDex.Power.Protocol.Tests
                 psu.System.ClearAllOutputFaultFlags();
                 DeviceUnderTest.WaitFor(() => !psu.Extractor.Faults.Temperature, "fault cleared");
 
+                DeviceUnderTest.RebootReconnects(psu, psu.System.Reboot);
                 int columns = psu.ToCsvHeader().Split(',').Length;
                 Assert.Equal(columns, psu.ToCsv().Split(',').Length);
             }

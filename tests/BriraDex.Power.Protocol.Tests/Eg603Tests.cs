@@ -49,6 +49,7 @@ namespace BriraDex.Power.Protocol.Tests
                 psu.System.ClearAllOutputFaultFlags();
                 DeviceUnderTest.WaitFor(() => !psu.Suppressor.Faults.Temperature, "fault cleared");
 
+                DeviceUnderTest.RebootReconnects(psu, psu.System.Reboot);
                 Assert.Equal(columns, psu.ToCsv().Split(',').Length);
             }
             finally

@@ -30,6 +30,7 @@ namespace BriraDex.Power.Protocol.Tests
 
                 psu.System.SerialNumber = "EGT303-0999";
                 DeviceUnderTest.WaitFor(() => psu.System.UserProtocol_GetString("SER", 500) == "EGT303-0999", "serial number sent");
+                DeviceUnderTest.RebootReconnects(psu, psu.System.Reboot);
 
                 // The first row of each output is a warning line: it too must fill its columns.
                 int columns = psu.ToCsvHeader().Split(',').Length;
@@ -105,6 +106,7 @@ namespace BriraDex.Power.Protocol.Tests
                 Assert.Equal(factory, psu.G1.GetCalibration());
                 psu.G1.SetCalToConstant(CalibrationConstants.RESTORE_FROM_FLASH, false);
                 Assert.Equal(volts, psu.G1.GetCalibration());
+                Assert.Throws<IndexOutOfRangeException>(() => psu.G1.SetCalibration_WithStoreOption(new[] { float.NaN }, true));
 
                 // Polling runs again afterwards.
                 psu.G1.PrimaryDemand = 50f;

@@ -43,6 +43,7 @@ namespace BriraDex.Power.Protocol.Tests
                                               && psu.Filament.OutputFault.ToFaultStr() == "Fault: Arc; ", "arcs seen");
                 psu.System.ClearAllOutputFaultFlags();
                 DeviceUnderTest.WaitFor(() => !psu.Beam.OutputFault.Arc && psu.Filament.OutputFault.ToFaultStr() == "", "faults cleared");
+                DeviceUnderTest.RebootReconnects(psu, psu.System.Reboot);
 
                 string header = psu.ToCsvHeader();
                 Assert.Contains(",B_En,B_EnAct,", header);

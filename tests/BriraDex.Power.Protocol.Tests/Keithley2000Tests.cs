@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Threading;
 using BriraDex.Power.Protocol.Core.V1;
 using BriraDex.Power.Protocol.Keithley2000;
@@ -51,12 +52,15 @@ namespace BriraDex.Power.Protocol.Tests
         }
 
         [Fact]
-        public void Overflow_IsReportedAsNaN()
+        public void Overflow_IsReportedAsNaNAndNumbersKeepPointDecimalsInAnyCulture()
         {
+            // Ranges are sent, and readings parsed, with a point whatever the caller's culture.
+            CultureInfo.DefaultThreadCurrentCulture = DeviceUnderTest.CommaDecimal();
             using var dev = new DeviceUnderTest("KEITHLEY2000");
             var meter = dev.Connect<Keithley2000>();
             try
             {
+                Assert.Equal(10, meter.Input.RangeVolts);
                 meter.Input.RangeVolts = 0.1;
                 DeviceUnderTest.WaitFor(() => double.IsNaN(meter.Input.Measurment), "overflow as NaN");
                 meter.Input.RangeVolts = 1;
@@ -65,6 +69,7 @@ namespace BriraDex.Power.Protocol.Tests
             finally
             {
                 meter.Close();
+                CultureInfo.DefaultThreadCurrentCulture = null;
             }
         }
 

@@ -13,6 +13,7 @@ namespace BriraDex.Power.Protocol.Tests
     {
         private readonly Queue<byte> rx = new Queue<byte>();
         public readonly List<string> Written = new List<string>();
+        public readonly StringBuilder Sent = new StringBuilder();   // every byte written, line ends included
         public Func<string, byte[]> Reply;
 
         public static byte[] Bytes(string s)
@@ -44,9 +45,13 @@ namespace BriraDex.Power.Protocol.Tests
 
         protected override void DoWrite(byte[] buffer, int offset, int count)
         {
-            string line = Encoding.Latin1.GetString(buffer, offset, count).TrimEnd('\r', '\n');
+            string line = Encoding.Latin1.GetString(buffer, offset, count);
             lock (Written)
+            {
+                Sent.Append(line);
+                line = line.TrimEnd('\r', '\n');
                 Written.Add(line);
+            }
             byte[] reply = Reply?.Invoke(line);
             if (reply != null)
                 Feed(reply);

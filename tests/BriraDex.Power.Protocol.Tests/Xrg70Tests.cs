@@ -70,6 +70,9 @@ namespace BriraDex.Power.Protocol.Tests
                 Assert.Equal(2048f, psu.Beam.SecondaryMonitorRaw);
                 Assert.Equal(0.0006001f, psu.Beam.SecondaryMonitor, 7);
                 Assert.Equal(0.875214f, psu.Filament.PrimaryDemandStandbyActual, 5);    // 1024 counts
+
+                psu.Beam.PrimarySlewRate = 0f;              // the slowest rate: FFF
+                DeviceUnderTest.WaitFor(() => psu.System.UserProtocol_GetString("U", 500) == "FFF", "zero slew sent");
             }
             finally
             {

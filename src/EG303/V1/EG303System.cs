@@ -206,7 +206,7 @@ namespace BriraDex.Power.Protocol.EG303.V1
         {
             clearallfaultflags.SendIfChanged(RunCommand, "CLEAR");
             reset.SendIfChanged(RunCommand_WithDisconnectReconnect, "RESET");
-            reboot.SendIfChanged(RunCommand, "RESTART");
+            reboot.SendIfChanged(RunCommand_WithDisconnectReconnect, "RESTART");
             serialNumber.SendIfChanged(SetString, "SER");
             serviceMode.SendIfChanged(SetString, "PASSWORD");
         }

@@ -262,7 +262,7 @@ namespace BriraDex.Power.Protocol.EG303.V1
                 try
                 {
                     ReadBackChangingReadOnlyParameters();
-                    // A RESET command sets ForceDisconnect; reporting Connecting makes the caller
+                    // A RESET or RESTART sets ForceDisconnect; reporting Connecting makes the caller
                     // rerun Connect and read fresh parameters.
                     if (System_internal.ForceDisconnect == true)
                     {

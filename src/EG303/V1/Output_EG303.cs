@@ -252,7 +252,8 @@ namespace BriraDex.Power.Protocol.EG303.V1
         /// <summary>
         /// NaN entries are skipped and keep the unit's current value, so a partial array from
         /// GetCalibration can be written back. calparams needs at least 12 entries; a shorter one
-        /// stops at the index error, which is only logged.
+        /// stops at the index error, which is logged and passed on to the caller, as is a failed
+        /// write or save.
         /// </summary>
         public void SetCalibration_WithStoreOption(float[] calparams, Boolean CommitToStorage)
         {
@@ -279,7 +280,7 @@ namespace BriraDex.Power.Protocol.EG303.V1
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
- 
+                throw;
             }
         }
 
@@ -325,62 +326,70 @@ namespace BriraDex.Power.Protocol.EG303.V1
                                         };
             _system.EnablePolling(false);
 
-            if (type == CalibrationConstants.NEW_BUILD_DEFAULTS)
+            try
             {
-                try
+                if (type == CalibrationConstants.NEW_BUILD_DEFAULTS)
                 {
-                    device.protocol.RunCommand(prefix + ".CAL_DEFAULT");
+                    try
+                    {
+                        device.protocol.RunCommand(prefix + ".CAL_DEFAULT");
+                    }
+                    catch (Exception e)
+                    {
+                        Console.WriteLine(e.Message);
+                        throw;
+                    }
                 }
-                catch (Exception e)
+                else if (type == CalibrationConstants.RESTORE_FROM_FLASH)  //two different constants depending on the system type.  The 353.GND has unique calibration parameters to account for the input voltages
                 {
-                    Console.WriteLine(e.Message);
+                    try
+                    {
+                        device.protocol.RunCommand(prefix +  ".CAL_LOAD");
+                    }
+                    catch (Exception e)
+                    {
+                        Console.WriteLine(e.Message);
+                        throw;
+                    }
                 }
-            }
-            else if (type == CalibrationConstants.RESTORE_FROM_FLASH)  //two different constants depending on the system type.  The 353.GND has unique calibration parameters to account for the input voltages
-            {
-                try
+                else if (_system.SystemType.Contains("EG353.GND"))
                 {
-                    device.protocol.RunCommand(prefix +  ".CAL_LOAD");
-                }
-                catch (Exception e)
-                {
-                    Console.WriteLine(e.Message);
-                }
-            }
-            else if (_system.SystemType.Contains("EG353.GND"))
-            {
-                if(type == CalibrationConstants.UNITY)
-                {
-                    SetCalibration_WithStoreOption(constants_of_one, CommitToStorage);
-                }
-                else if(type == CalibrationConstants.PERCENT)
-                {
-                    SetCalibration_WithStoreOption(constants_of_volts_percent, CommitToStorage);
-                }
-                else if(type == CalibrationConstants.VOLTS)
-                {
-                    SetCalibration_WithStoreOption(constants_of_volts_lowpower, CommitToStorage);
-                }
+                    if(type == CalibrationConstants.UNITY)
+                    {
+                        SetCalibration_WithStoreOption(constants_of_one, CommitToStorage);
+                    }
+                    else if(type == CalibrationConstants.PERCENT)
+                    {
+                        SetCalibration_WithStoreOption(constants_of_volts_percent, CommitToStorage);
+                    }
+                    else if(type == CalibrationConstants.VOLTS)
+                    {
+                        SetCalibration_WithStoreOption(constants_of_volts_lowpower, CommitToStorage);
+                    }
 
+                }
+                else   //typical systems
+                {
+                    if(type == CalibrationConstants.UNITY)
+                    {
+                        SetCalibration_WithStoreOption(constants_of_one, CommitToStorage);
+                    }
+                    else if(type == CalibrationConstants.PERCENT)
+                    {
+                        SetCalibration_WithStoreOption(constants_of_counts, CommitToStorage);
+                    }
+                    else if(type == CalibrationConstants.VOLTS)
+                    {
+                        SetCalibration_WithStoreOption(constants_of_counts_lowpower, CommitToStorage);
+                    }
+                }
             }
-            else   //typical systems
+            finally
             {
-                if(type == CalibrationConstants.UNITY)
-                {
-                    SetCalibration_WithStoreOption(constants_of_one, CommitToStorage);
-                }
-                else if(type == CalibrationConstants.PERCENT)
-                {
-                    SetCalibration_WithStoreOption(constants_of_counts, CommitToStorage);
-                }
-                else if(type == CalibrationConstants.VOLTS)
-                {
-                    SetCalibration_WithStoreOption(constants_of_counts_lowpower, CommitToStorage);
-                }
+                // Reached on every path, also when a branch passes an error on, so polling
+                // always resumes.
+                _system.EnablePolling(true);
             }
-            // Reached on every path because each branch catches its own exceptions, so polling
-            // always resumes.
-            _system.EnablePolling(true);
         }
 
 

@@ -264,7 +264,7 @@ namespace BriraDex.Power.Protocol.EG323.V1
             // this every poll is cheap.
             clearallfaultflags.SendIfChanged(RunCommand, "CLEAR");
             reset.SendIfChanged(RunCommand_WithDisconnectReconnect, "RESET");
-            reboot.SendIfChanged(RunCommand, "RESTART");
+            reboot.SendIfChanged(RunCommand_WithDisconnectReconnect, "RESTART");
             serialNumber.SendIfChanged(SetString, "SER");
             serviceMode.SendIfChanged(SetString, "PASSWORD");
         }

@@ -292,7 +292,7 @@ namespace BriraDex.Power.Protocol.EG323.V1
                 try
                 {
                     ReadBackChangingReadOnlyParameters();
-                    // A reset command sets ForceDisconnect; reporting Connecting makes the polling
+                    // A reset or restart sets ForceDisconnect; reporting Connecting makes the polling
                     // task reconnect and reload state after the unit reinitialises.
                     if (System_internal.ForceDisconnect)
                     {

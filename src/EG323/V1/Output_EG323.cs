@@ -300,7 +300,7 @@ namespace BriraDex.Power.Protocol.EG323.V1
                 foreach (string message in CalMessages)
                 {
                     // calparams needs at least 12 entries. A shorter array throws partway, after
-                    // the earlier values are sent, and nothing is saved.
+                    // the earlier values are sent, and nothing is saved; the caller gets the error.
                     float p = calparams[i++];
                     // NaN entries are skipped, so an array from GetCalibration can be written back
                     // and will change only the values that were read.
@@ -310,26 +310,28 @@ namespace BriraDex.Power.Protocol.EG323.V1
                     }
                 }
                 // CAL_SAVE runs only if every write succeeded, with a 1000 ms timeout; failures
-                // appear only on the console.
+                // are logged on the console and passed on to the caller.
                 if (CommitToStorage)
                     device.protocol.RunCommand(prefix + ".CAL_SAVE", 1000, -1);
             }
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
+                throw;
             }
         }
         public void SetCalibrationNewBuildDefault()
         {
             try
             {
-                // The reset-to-default and load-from-flash commands report failure only on the
-                // console; callers get no error.
+                // The reset-to-default and load-from-flash commands log a failure on the
+                // console and pass it on to the caller.
                 device.protocol.RunCommand(prefix + ".CAL_DEFAULT", -1, -1);
             }
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
+                throw;
             }
         }
         public void SetCalibrationLoadFromFlash()
@@ -341,6 +343,7 @@ namespace BriraDex.Power.Protocol.EG323.V1
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
+                throw;
             }
         }
 

@@ -706,7 +706,7 @@ namespace BriraDex.Power.Protocol.EG353.V1
             // then the two string settings.
             clearallfaultflags.SendIfChanged(this.RunCommand, "CLEAR");
             reset.SendIfChanged(this.RunCommand_WithDisconnectReconnect, "RESET");
-            reboot.SendIfChanged(this.RunCommand, "RESTART");
+            reboot.SendIfChanged(this.RunCommand_WithDisconnectReconnect, "RESTART");
             serialNumber.SendIfChanged(this.SetString, "SER");
             serviceMode.SendIfChanged(this.SetString, "PASSWORD");
         }

@@ -150,7 +150,7 @@ namespace BriraDex.Power.Protocol.EG603.V1
             // RESET goes through the disconnect variant because the device power cycles and sends
             // no ACK or NAK. ForceDisconnect is then set so the link gets rebuilt.
             reset.SendIfChanged(RunCommand_WithDisconnectReconnect, "RESET");   // Causes a Power Cycle and reconnects to device - won't ack /NAK like a normal command                             
-            reboot.SendIfChanged(RunCommand, "RESTART");
+            reboot.SendIfChanged(RunCommand_WithDisconnectReconnect, "RESTART");
             serialNumber.SendIfChanged(SetString, "SER");
             serviceMode.SendIfChanged(SetString, "PASSWORD");
         }

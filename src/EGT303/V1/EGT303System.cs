@@ -257,10 +257,10 @@ namespace BriraDex.Power.Protocol.EGT303.V1
         public void CheckForAndSetReadWriteParams()
         {
             clearallfaultflags.SendIfChanged(RunCommand, "CLEAR");
-            // Only RESET marks the link for reconnect. CLEAR and RESTART go through plain
-            // RunCommand, even though RESTART reboots the device.
+            // RESET and RESTART mark the link for reconnect, since RESTART reboots the device.
+            // CLEAR goes through plain RunCommand.
             reset.SendIfChanged(RunCommand_WithDisconnectReconnect, "RESET");
-            reboot.SendIfChanged(RunCommand, "RESTART");
+            reboot.SendIfChanged(RunCommand_WithDisconnectReconnect, "RESTART");
 
             // Serial number and service mode are sent only when the value changed since the last
             // send or read.

@@ -191,7 +191,7 @@ namespace BriraDex.Power.Protocol.EGT303.V1
         /// A NaN entry is skipped, so the device keeps its current value for it. This lets a caller
         /// change a subset, including passing back a GetCalibration result. calparams needs at
         /// least 12 entries. A shorter array throws after the earlier entries have already been
-        /// written, and the exception is only logged.
+        /// written, and the exception is logged and passed on to the caller, as is a failed write.
         /// </summary>
         public void SetCalibration_WithStoreOption(float[] calparams, Boolean CommitToStorage)
         {
@@ -210,7 +210,7 @@ namespace BriraDex.Power.Protocol.EGT303.V1
                 // jumps to the catch, so a partial set is never committed.
                 if(CommitToStorage) { device.protocol.RunCommand(prefix + ".CAL_SAVE", 1000); }
             }
-            catch (Exception e) { Console.WriteLine(e.Message);}
+            catch (Exception e) { Console.WriteLine(e.Message); throw; }
         }
 
         public void SetCalToConstant(CalibrationConstants type, Boolean CommitToStorage)
@@ -221,35 +221,40 @@ namespace BriraDex.Power.Protocol.EGT303.V1
             float[] unityVal = {0f, 1.0f, 0f, 0f, 1.0f, 0f, 0f, 0f, 0f, 0f, 1.0f, 0f };
 
 
-            // Polling is paused for the whole calibration change. Every branch below catches its
-            // own exceptions, so the re-enable at the end is always reached. CommitToStorage only
-            // affects the UNITY, PERCENT and VOLTS branches.
+            // Polling is paused for the whole calibration change. A branch that fails logs the
+            // error and passes it on, and the re-enable in the finally is always reached.
+            // CommitToStorage only affects the UNITY, PERCENT and VOLTS branches.
             _system.EnablePolling(false);
 
-            if (type == CalibrationConstants.NEW_BUILD_DEFAULTS)
+            try
             {
-                try { device.protocol.RunCommand(prefix + ".CAL_DEFAULT"); } 
-                catch(Exception e) { Console.WriteLine(e.Message); }
+                if (type == CalibrationConstants.NEW_BUILD_DEFAULTS)
+                {
+                    try { device.protocol.RunCommand(prefix + ".CAL_DEFAULT"); } 
+                    catch(Exception e) { Console.WriteLine(e.Message); throw; }
+                }
+                else if (type == CalibrationConstants.RESTORE_FROM_FLASH)
+                {
+                    try { device.protocol.RunCommand(prefix + ".CAL_LOAD"); }
+                    catch (Exception e) { Console.WriteLine(e.Message); throw; }
+                }
+                else if (type == CalibrationConstants.UNITY)
+                {
+                    SetCalibration_WithStoreOption(unityVal, CommitToStorage);
+                }
+                else if (type == CalibrationConstants.PERCENT)
+                {
+                    SetCalibration_WithStoreOption(percent_cal, CommitToStorage);
+                }
+                else if (type == CalibrationConstants.VOLTS)
+                {
+                    SetCalibration_WithStoreOption(volt_cal, CommitToStorage);
+                }
             }
-            else if (type == CalibrationConstants.RESTORE_FROM_FLASH)
+            finally
             {
-                try { device.protocol.RunCommand(prefix + ".CAL_LOAD"); }
-                catch (Exception e) { Console.WriteLine(e.Message); }
+                _system.EnablePolling(true);
             }
-            else if (type == CalibrationConstants.UNITY)
-            {
-                SetCalibration_WithStoreOption(unityVal, CommitToStorage);
-            }
-            else if (type == CalibrationConstants.PERCENT)
-            {
-                SetCalibration_WithStoreOption(percent_cal, CommitToStorage);
-            }
-            else if (type == CalibrationConstants.VOLTS)
-            {
-                SetCalibration_WithStoreOption(volt_cal, CommitToStorage);
-            }
-
-            _system.EnablePolling(true);
 
         }
         #endregion

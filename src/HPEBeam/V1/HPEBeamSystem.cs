@@ -242,9 +242,9 @@ namespace BriraDex.Power.Protocol.HPEBeam.V1
         public void CheckForAndSetReadWriteParams()
         {
             clear.SendIfChanged(RunCommand, "CLEAR");
-            // RESET goes through the reconnect path, but RESTART does not set ForceDisconnect.
+            // RESET and RESTART go through the reconnect path, since both drop the link.
             reset.SendIfChanged(RunCommand_WithDisconnectReconnect, "RESET");
-            reboot.SendIfChanged(RunCommand, "RESTART");
+            reboot.SendIfChanged(RunCommand_WithDisconnectReconnect, "RESTART");
             serialNumber.SendIfChanged(SetString, "SER");
 
             serviceMode.SendIfChanged(SetString, "PASSWORD");

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Threading.Tasks;
 
 namespace BriraDex.Power.Protocol.Core.V1.ArcCapture
@@ -99,7 +100,7 @@ namespace BriraDex.Power.Protocol.Core.V1.ArcCapture
         public float IMon { get; private set; }
         public override string ToString()
         {
-            return string.Format("{0},{1},{2}", Timestamp, VMon, IMon);
+            return string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", Timestamp, VMon, IMon);
         }
     }
 
@@ -135,7 +136,7 @@ namespace BriraDex.Power.Protocol.Core.V1.ArcCapture
         public string ToCsv()
         {
             System.Text.StringBuilder builder = new System.Text.StringBuilder();
-            builder.Append(string.Format("{0},{1}", Timestamp, Count));
+            builder.Append(string.Format(CultureInfo.InvariantCulture, "{0},{1},", Timestamp, Count));
             foreach(Arc arc in Arcs)
             {
                 if (arc.IsFirst)
