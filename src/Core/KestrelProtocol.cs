@@ -182,6 +182,7 @@ namespace BriraDex.Power.Protocol.Core
         public void Close()
         {
             k_stream.Close();
+            exchg_signal.Dispose();
         }
 
 
