@@ -95,7 +95,6 @@ namespace BriraDex.Power.Protocol.XRG70.V1
         private void SetSlewRate(String unused, Single slew, int timeout, int retries)
         {
             UInt32 scaledSlewRate = Convert.ToUInt32(Math.Min(4095f, PrimaryDemandMaxPos / (.05f * Math.Abs(slew)))); // Long winded equation from original Service Trace    
-            if (scaledSlewRate > 4095) scaledSlewRate = 4095;
             SetString("U", scaledSlewRate.ToString("X3"), -1, -1);
         }
         #endregion
