@@ -192,7 +192,7 @@ namespace BriraDex.Power.Protocol.Core
             private Fragment ParseLine(string line)
             {
                 int length = line.Length;
-                int count, n;
+                int checksum, n;
 
                 // A record has a ':' followed by whole hex byte pairs, at least 5 bytes: count,
                 // two address bytes, type and checksum. This gives an odd length of at least 11.
@@ -217,14 +217,14 @@ namespace BriraDex.Power.Protocol.Core
                     throw new Exception("Invalid HEX line count");
                 }
 
-                count = 0;
+                checksum = 0;
                 for (n = 0; n < length; n++)
                 {
                     // The sum of all bytes, including the checksum, must be 0 mod 256.
-                    count = (count + frg[n]) & 0xFF;
+                    checksum = (checksum + frg[n]) & 0xFF;
                 }
 
-                if (count != 0)
+                if (checksum != 0)
                 {
                     throw new Exception("Invalid HEX line checksum");
                 }
