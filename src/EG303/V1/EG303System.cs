@@ -32,7 +32,7 @@ namespace BriraDex.Power.Protocol.EG303.V1
         protected internal Param_Readonly<string> systemType = new Param_Readonly<string>("systemtype", "unknown");
         protected internal Param_ReadWrite<string> serialNumber = new Param_ReadWrite<string>("serialnumber", "");
         protected internal Param_ReadWrite<string> serviceMode = new Param_ReadWrite<string>("servicemode", "");
-        protected internal Param_Readonly<EG303_SystemStatus> systemStatus = new Param_Readonly<EG303_SystemStatus>("systemstatus", new EG303_SystemStatus((ushort)0));
+        protected internal Param_Readonly<EG303_SystemStatus> systemStatus = new Param_Readonly<EG303_SystemStatus>("systemstatus", new EG303_SystemStatus(0));
 
         public EG303System()
         {
