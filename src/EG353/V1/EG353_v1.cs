@@ -32,13 +32,13 @@ namespace BriraDex.Power.Protocol.EG353.V1
             // The unit wrapper needs the change and debug callbacks before the polling task is
             // built around it.
             this.pollablePSU = new EG353Unit_WithPollableInterface(onMonitorChange, onDebugMessage);
-            this.System = pollablePSU.System_internal as ISystem_EG353;
-            this.Grounded = pollablePSU.Grounded_internal as IModule_EG353;
-            this.Floating = pollablePSU.Floating_internal as IModule_EG353;
-            this.Beam = pollablePSU.Beam_internal as IOutput_EG353;
-            this.Suppressor = pollablePSU.Suppressor_internal as IOutput_EG353;
-            this.Extractor = pollablePSU.Extractor_internal as IOutput_EG353;
-            this.Filament = pollablePSU.Filament_internal as IOutput_EG353;
+            this.System = pollablePSU.System_internal;
+            this.Grounded = pollablePSU.Grounded_internal;
+            this.Floating = pollablePSU.Floating_internal;
+            this.Beam = pollablePSU.Beam_internal;
+            this.Suppressor = pollablePSU.Suppressor_internal;
+            this.Extractor = pollablePSU.Extractor_internal;
+            this.Filament = pollablePSU.Filament_internal;
 
             // Outputs is ordered beam, filament, extractor, suppressor, which differs from the CSV
             // column order below.
