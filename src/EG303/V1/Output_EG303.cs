@@ -123,8 +123,7 @@ namespace BriraDex.Power.Protocol.EG303.V1
         {
             get
             {
-                EG303_OutputStatus es = outputStatus.GetValue();
-                return es.Wobble;
+                return outputStatus.GetValue().Wobble;
             }
         }
 
