@@ -35,8 +35,8 @@ namespace BriraDex.Power.Protocol.XRG70.V1
 
         public Boolean Enable { get { return enable.GetValue(); } set { enable.SetValue(value); } }
         
-        public Single PrimaryDemand { get { return pdemand.GetValue(); } set { pdemand.SetValue((Single)Math.Abs(value)); } } // Generic for mul inheritance.
-        public Single PrimarySlewRate { get { return pslew.GetValue(); } set { pslew.SetValue((Single)Math.Abs(value)); } }
+        public Single PrimaryDemand { get { return pdemand.GetValue(); } set { pdemand.SetValue(Math.Abs(value)); } } // Generic for mul inheritance.
+        public Single PrimarySlewRate { get { return pslew.GetValue(); } set { pslew.SetValue(Math.Abs(value)); } }
 
         public XRG70_OutputStatus OutputStatus { get { return outputStatus.GetValue(); } }
 
@@ -65,7 +65,7 @@ namespace BriraDex.Power.Protocol.XRG70.V1
         public Single SecondaryDemand
         {
             get { return sdemand.GetValue(); }
-            set { sdemand.SetValue((Single)Math.Abs(value)); }
+            set { sdemand.SetValue(Math.Abs(value)); }
         }
 
         public Single SecondaryDemandActual { get { return sdemandactual.GetValue(); } }
@@ -144,7 +144,7 @@ namespace BriraDex.Power.Protocol.XRG70.V1
             pdemand.RefreshWith(PrimaryDemandActual); // Read back the currently set value (may not be in loop yet) and make the value that the intended value for other to use declaratively
             sdemand.RefreshWith(SecondaryDemandActual);
             if (PrimarySlewRate == 0)
-                pslew.RefreshWith((Single)8600);
+                pslew.RefreshWith(8600);
         }
         #endregion
         #region ToString and CSV
