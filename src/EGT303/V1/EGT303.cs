@@ -131,8 +131,7 @@ namespace BriraDex.Power.Protocol.EGT303.V1
         {
             // The raw bits are logged in hex as four digits, e.g. 4097 becomes "0x1001", so
             // unmapped bits still show in the CSV.
-            string val = String.Format("0x{0:X4}", myBV.Data);
-            return (val);
+            return (String.Format("0x{0:X4}", myBV.Data));
         }
 
 
