@@ -195,7 +195,7 @@ namespace BriraDex.Power.Protocol.HPEBeam.V1
 
                 byte _byte = BitConverterLittleEndian.ToUInt8(d, i);
                 i++;
-                System_internal.interfaceType.RefreshWith((UInt32)_byte);
+                System_internal.interfaceType.RefreshWith(_byte);
 
                 float _supplyCurrent = BitConverterLittleEndian.ToSingle(d, i);
                 i += 4;
@@ -331,7 +331,7 @@ namespace BriraDex.Power.Protocol.HPEBeam.V1
 
                 byte _byte = BitConverterLittleEndian.ToUInt8(d, i);
                 i++;
-                System_internal.interfaceType.RefreshWith((UInt32)_byte);
+                System_internal.interfaceType.RefreshWith(_byte);
 
                 float _supplyCurrent = BitConverterLittleEndian.ToSingle(d, i);
                 i += 4;
