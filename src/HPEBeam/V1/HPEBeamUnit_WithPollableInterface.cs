@@ -239,8 +239,7 @@ namespace BriraDex.Power.Protocol.HPEBeam.V1
 
                 _uint = BitConverterLittleEndian.ToUInt32(d, i);
                 i += 4;
-                var b = new HPEBeam_BeamFault(_uint);
-                Beam_internal.tripmask.Silent_update_of_interface_param(b);
+                Beam_internal.tripmask.Silent_update_of_interface_param(new HPEBeam_BeamFault(_uint));
 
                 // Five bytes are stepped over here without being read: a 4-byte field and then a
                 // 1-byte field. Removing either step shifts every later field.
@@ -273,8 +272,7 @@ namespace BriraDex.Power.Protocol.HPEBeam.V1
 
                 _uint = BitConverterLittleEndian.ToUInt32(d, i);
                 i += 4;
-                var g = new HPEBeam_GridFault(_uint);
-                Grid_internal.tripmask.Silent_update_of_interface_param(g);
+                Grid_internal.tripmask.Silent_update_of_interface_param(new HPEBeam_GridFault(_uint));
 
                 _float = BitConverterLittleEndian.ToSingle(d, i);
                 i += 4;
@@ -296,8 +294,7 @@ namespace BriraDex.Power.Protocol.HPEBeam.V1
 
                 _uint = BitConverterLittleEndian.ToUInt32(d, i);
                 i += 4;
-                var f = new HPEBeam_FilamentFault(_uint);
-                Filament_internal.tripmask.Silent_update_of_interface_param(f);
+                Filament_internal.tripmask.Silent_update_of_interface_param(new HPEBeam_FilamentFault(_uint));
 
                 _float = BitConverterLittleEndian.ToSingle(d, i);
                 i += 4;
@@ -375,8 +372,7 @@ namespace BriraDex.Power.Protocol.HPEBeam.V1
 
                 _uint = BitConverterLittleEndian.ToUInt32(d, i);
                 i += 4;
-                var b = new HPEBeam_BeamFault(_uint);
-                Beam_internal.tripmask.RefreshWith(b);
+                Beam_internal.tripmask.RefreshWith(new HPEBeam_BeamFault(_uint));
 
                 // These are the same 5 skipped bytes as in the polling decode, and they must stay
                 // in step with it.
@@ -409,8 +405,7 @@ namespace BriraDex.Power.Protocol.HPEBeam.V1
 
                 _uint = BitConverterLittleEndian.ToUInt32(d, i);
                 i += 4;
-                var g = new HPEBeam_GridFault(_uint);
-                Grid_internal.tripmask.RefreshWith(g);
+                Grid_internal.tripmask.RefreshWith(new HPEBeam_GridFault(_uint));
 
                 _float = BitConverterLittleEndian.ToSingle(d, i);
                 i += 4;
@@ -430,8 +425,7 @@ namespace BriraDex.Power.Protocol.HPEBeam.V1
 
                 _uint = BitConverterLittleEndian.ToUInt32(d, i);
                 i += 4;
-                var f = new HPEBeam_FilamentFault(_uint);
-                Filament_internal.tripmask.RefreshWith(f);
+                Filament_internal.tripmask.RefreshWith(new HPEBeam_FilamentFault(_uint));
 
                 _float = BitConverterLittleEndian.ToSingle(d, i);
                 i += 4;
