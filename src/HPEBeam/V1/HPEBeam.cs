@@ -295,10 +295,7 @@ namespace BriraDex.Power.Protocol.HPEBeam.V1
 
             HPEBeam_BeamFault other = (HPEBeam_BeamFault)obj;
 
-            int a = myBV.Data;
-            int b = other.myBV.Data;
-
-            if (a == b)
+            if (myBV.Data == other.myBV.Data)
                 return true;
 
             return false;
@@ -407,10 +404,7 @@ namespace BriraDex.Power.Protocol.HPEBeam.V1
 
             HPEBeam_GridFault other = (HPEBeam_GridFault)obj;
 
-            int a = myBV.Data;
-            int b = other.myBV.Data;
-
-            if (a == b)
+            if (myBV.Data == other.myBV.Data)
                 return true;
 
             return false;
@@ -529,10 +523,7 @@ namespace BriraDex.Power.Protocol.HPEBeam.V1
 
             HPEBeam_FilamentFault other = (HPEBeam_FilamentFault)obj;
 
-            int a = myBV.Data;
-            int b = other.myBV.Data;
-
-            if (a == b)
+            if (myBV.Data == other.myBV.Data)
                 return true;
 
             return false;
