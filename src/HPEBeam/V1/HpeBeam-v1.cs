@@ -335,8 +335,7 @@ namespace BriraDex.Power.Protocol.HPEBeam.V1
         protected HPEBeam_BeamFault GetFlag(string name, int Timeout = -1, int Retries = -1)
         {
             UInt32 flagValue = GetDevice().GetRegister(name, Timeout, Retries);
-            HPEBeam_BeamFault flag = new HPEBeam_BeamFault(flagValue);
-            return (flag);
+            return (new HPEBeam_BeamFault(flagValue));
         }
 
         /// <summary>
