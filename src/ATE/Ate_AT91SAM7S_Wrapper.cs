@@ -29,8 +29,7 @@ namespace BriraDex.Power.Protocol.ATE
         public void SetOutput(uint val)
         {
             // The output word is sent as eight upper-case hex digits, so 0x1F becomes "0000001F".
-            string str = val.ToString("X8");
-            this.SetString("W", str, -1, -1);
+            this.SetString("W", val.ToString("X8"), -1, -1);
         }
 
         public float GetAD4()
