@@ -95,8 +95,7 @@ namespace BriraDex.Power.Protocol.Keithley2000 {
                                 rc = LineType.Confirm;
                                 break;
                         }
-                        var bytes = System.Text.Encoding.ASCII.GetBytes(line);
-                        line_stream.Write(bytes);
+                        line_stream.Write(System.Text.Encoding.ASCII.GetBytes(line));
                     }
                     if (type == LineType.Get) {
                         // Waits outside local_lock so the receive handler can take that lock and
