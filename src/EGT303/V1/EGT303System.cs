@@ -182,7 +182,6 @@ namespace BriraDex.Power.Protocol.EGT303.V1
         // just echo commands from user directly to the PSU.
         //
 
-        // ISystem PART 2
         public string UserProtocol_GetString(string command, int timeout)
         {
             return (GetDevice().protocol.GetParameter(command, timeout, -1));
@@ -218,7 +217,6 @@ namespace BriraDex.Power.Protocol.EGT303.V1
         }
 
 
-        // ISystem PART 1 
         // Note: hiding this command so not part of Interface
         public Device GetDevice()
         {
@@ -280,7 +278,6 @@ namespace BriraDex.Power.Protocol.EGT303.V1
 
             return (sBuilder.ToString());
         }
-        // ISystem PART 3 (COMPLETED)
         public void EnablePolling(bool poll_state)
         {
             //signal the polling loop
