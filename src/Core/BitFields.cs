@@ -19,25 +19,25 @@ namespace BriraDex.Power.Protocol.Core {
 		internal const int b13 = 0x00002000;
 		internal const int b14 = 0x00004000;
 		/// <summary>
-		/// From b16 on, values are cast unchecked; b31 becomes int.MinValue, so it is negative when
-		/// tested as a signed int.
+		/// Only b31 needs an unchecked cast; it becomes int.MinValue, so it is negative when tested
+		/// as a signed int.
 		/// </summary>
 		internal const int b15 = 0x00008000;
-		internal const int b16 = unchecked((int)0x00010000);
-		internal const int b17 = unchecked((int)0x00020000);
-		internal const int b18 = unchecked((int)0x00040000);
-		internal const int b19 = unchecked((int)0x00080000);
-		internal const int b20 = unchecked((int)0x00100000);
-		internal const int b21 = unchecked((int)0x00200000);
-		internal const int b22 = unchecked((int)0x00400000);
-		internal const int b23 = unchecked((int)0x00800000);
-		internal const int b24 = unchecked((int)0x01000000);
-		internal const int b25 = unchecked((int)0x02000000);
-		internal const int b26 = unchecked((int)0x04000000);
-		internal const int b27 = unchecked((int)0x08000000);
-		internal const int b28 = unchecked((int)0x10000000);
-		internal const int b29 = unchecked((int)0x20000000);
-		internal const int b30 = unchecked((int)0x40000000);
+		internal const int b16 = 0x00010000;
+		internal const int b17 = 0x00020000;
+		internal const int b18 = 0x00040000;
+		internal const int b19 = 0x00080000;
+		internal const int b20 = 0x00100000;
+		internal const int b21 = 0x00200000;
+		internal const int b22 = 0x00400000;
+		internal const int b23 = 0x00800000;
+		internal const int b24 = 0x01000000;
+		internal const int b25 = 0x02000000;
+		internal const int b26 = 0x04000000;
+		internal const int b27 = 0x08000000;
+		internal const int b28 = 0x10000000;
+		internal const int b29 = 0x20000000;
+		internal const int b30 = 0x40000000;
 		internal const int b31 = unchecked((int)0x80000000);
 	}
 }
