@@ -327,7 +327,7 @@ namespace BriraDex.Power.Protocol.Core
         public StatusFlag GetStatus(int Attempts = 0, int TimeoutMs = 0)
         {
             byte[] cmd = new byte[3];
-            cmd[0] = 1;
+            cmd[0] = (byte) Address.ConnectedUnit;
             cmd[2] = (byte) CommandValue.GetStatus;
 
             byte[] resp = this.ExchangeAndCheck(cmd, 4, Attempts, TimeoutMs);
@@ -339,7 +339,7 @@ namespace BriraDex.Power.Protocol.Core
         public ErrorFlag GetFaults(int Attempts = 0, int TimeoutMs = 0)
         {
             byte[] cmd = new byte[3];
-            cmd[0] = 1;
+            cmd[0] = (byte) Address.ConnectedUnit;
             cmd[2] = (byte) CommandValue.GetFaults;
 
             byte[] resp = this.ExchangeAndCheck(cmd, 4, Attempts, TimeoutMs);
@@ -356,7 +356,7 @@ namespace BriraDex.Power.Protocol.Core
         protected int GetInt16Value(CommandValue cmd, int Attempts, int TimeoutMs)
         {
             byte[] req = new byte[3];
-            req[0] = 1;
+            req[0] = (byte)Address.ConnectedUnit;
             req[2] = (byte)cmd;
 
             byte[] resp = this.ExchangeAndCheck(req, 5, Attempts, TimeoutMs);
@@ -436,7 +436,7 @@ namespace BriraDex.Power.Protocol.Core
         public DeviceInformation GetDeviceInformation(int Attempts = 0, int TimeoutMs = 0)
         {
             byte[] cmd = new byte[3];
-            cmd[0] = 1;
+            cmd[0] = (byte) Address.ConnectedUnit;
             cmd[2] = (byte) CommandValue.DeviceInformation;
 
             // Byte 5 holds the firmware revision, byte 6 the build code and byte 7 the text
