@@ -333,7 +333,7 @@ namespace BriraDex.Power.Protocol.Core
             byte[] resp = this.ExchangeAndCheck(cmd, 4, Attempts, TimeoutMs);
 
             // Only one status byte is read, so flags above 0x80 can never be set here.
-            return (StatusFlag) (int) resp[3];
+            return (StatusFlag) resp[3];
         }
 
         public ErrorFlag GetFaults(int Attempts = 0, int TimeoutMs = 0)
@@ -521,7 +521,7 @@ namespace BriraDex.Power.Protocol.Core
                     result.FirmwareRevision = s;
 
                     // Build code 1 marks a release build, whose text follows from byte 8.
-                    if(fwBuildCode == (byte)1)
+                    if(fwBuildCode == 1)
                     {
                         // Readable ASCII string
                         s = ensurePrintable(resp, 8,  resp.Length - 8);
