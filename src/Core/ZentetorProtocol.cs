@@ -468,7 +468,7 @@ namespace BriraDex.Power.Protocol.Core
         public byte[] GetAllMonitors(Int32 Attempts = 0, Int32 TimeoutMs = 0)
         {
             byte[] request = new byte[3];
-            request[0] = 0x24;
+            request[0] = (byte)CommandValue.GET_STATUS2;
             request[1] = 0;
             request[2] = 0;
             // send it
@@ -530,7 +530,7 @@ namespace BriraDex.Power.Protocol.Core
         public DeviceInformation GetDeviceInformation(Int32 Attempts = 0, Int32 TimeoutMs = 0)
         {
             byte[] request = new byte[3];
-            request[0] = 0x21;
+            request[0] = (byte)CommandValue.GET_DEVID;
             request[1] = 0;
             request[2] = 0;
             // send it
@@ -596,7 +596,7 @@ namespace BriraDex.Power.Protocol.Core
         public SetPoints GetDemandsAndSetpoints(Int32 Attempts = 0, Int32 TimeoutMs = 0)
         {
             byte[] request = new byte[3];
-            request[0] = 0x30;
+            request[0] = (byte)CommandValue.GET_ALL_DEMANDS;
             request[1] = 0;
             request[2] = 0;
             // send it
@@ -646,7 +646,7 @@ namespace BriraDex.Power.Protocol.Core
         public StatusZentetor GetStatus2(Int32 Attempts = 0, Int32 TimeoutMs = 0)
         {
             byte[] request = new byte[3];
-            request[0] = 0x24;
+            request[0] = (byte)CommandValue.GET_STATUS2;
             request[1] = 0;
             request[2] = 0;
             // send it
@@ -794,7 +794,7 @@ namespace BriraDex.Power.Protocol.Core
         public StatusZentetor GetStatus4(Int32 Attempts = 0, Int32 TimeoutMs = 0)
         {
             byte[] request = new byte[3];
-            request[0] = 0x26;
+            request[0] = (byte)CommandValue.GET_STATUS4;
             request[1] = 0;
             request[2] = 0;
             // send it
@@ -948,7 +948,7 @@ namespace BriraDex.Power.Protocol.Core
         {
             byte[] request = new byte[3];
 
-            request[0] = 0x0F;
+            request[0] = (byte)CommandValue.SET_ENABLE;
             // The flags use the same bit layout that Zentetor_OnOff decodes. With dcm set, the
             // value is 0x40, so request[1] is always 0 and request[2] holds every flag.
             int all_en = ((accel) ? 1 : 0)|((heater) ? 2 : 0)|((supp) ? 4 : 0)|((extr) ? 8 : 0)|((dcm) ? 64 : 0);
@@ -1093,7 +1093,7 @@ namespace BriraDex.Power.Protocol.Core
         public void Reset()
         {
             byte[] request = new byte[3];
-            request[0] = 0x1F;
+            request[0] = (byte)CommandValue.RESET;
             request[1] = 0;
             request[2] = 0;
 
