@@ -1063,7 +1063,7 @@ namespace BriraDex.Power.Protocol.Core
         public void ClearFaults()
         {
             byte[] request = new byte[3];
-            request[0] = 0x11;
+            request[0] = (byte)CommandValue.SW_RESET;
             request[1] = 0;
             request[2] = 0;
 
@@ -1078,7 +1078,7 @@ namespace BriraDex.Power.Protocol.Core
         public void ClearFaultsAll()
         {
             byte[] request = new byte[3];
-            request[0] = 0x12;
+            request[0] = (byte)CommandValue.SW_RESET_ALL;
             request[1] = 0;
             request[2] = 0;
 
