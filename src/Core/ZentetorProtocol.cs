@@ -699,8 +699,8 @@ namespace BriraDex.Power.Protocol.Core
             sp.DemSetPoint_Extractor = Single.NaN;
             // In this reply, wobble amplitude and frequency are single bytes. Amplitude is divided
             // by WOBBLESCALE, and frequency is in tenths. For example, byte 50 becomes 5.0.
-            sp.Dem_WobbleAmp = (float)(response[rel_index++]) / WOBBLESCALE;
-            sp.Dem_WobbleFreq = (float)(response[rel_index++]) / 10.0f;
+            sp.Dem_WobbleAmp = response[rel_index++] / WOBBLESCALE;
+            sp.Dem_WobbleFreq = response[rel_index++] / 10.0f;
 
             // real units
             sp.VMon_Acc = ByteOrdering.BigEndian.GetFloat32(response, rel_index);
@@ -765,8 +765,8 @@ namespace BriraDex.Power.Protocol.Core
             }
 
             // temps don't have a scalar
-            sp.Temperature_ground = (float)response[rel_index++];
-            sp.Temperature_float = (float)response[rel_index++];
+            sp.Temperature_ground = response[rel_index++];
+            sp.Temperature_float = response[rel_index++];
             if (bogus_values) {
                 sp.Temperature_float = 0;
             }
@@ -778,13 +778,13 @@ namespace BriraDex.Power.Protocol.Core
                 sp.VMon_DCM = 0;
             }
 
-            sp.Count_Gnd = (uint)response[rel_index++];
-            sp.Count_Fd = (uint)response[rel_index++];
-            sp.ResetRegister = (uint)response[rel_index++];
+            sp.Count_Gnd = response[rel_index++];
+            sp.Count_Fd = response[rel_index++];
+            sp.ResetRegister = response[rel_index++];
             if (bogus_values) {
                 sp.ResetRegister = 0;
             }
-            sp.LEDs = (uint)response[rel_index];
+            sp.LEDs = response[rel_index];
 
             return sp;
         }
@@ -918,8 +918,8 @@ namespace BriraDex.Power.Protocol.Core
             }
 
             // temps don't have a scalar
-            sp.Temperature_ground = (float)response[rel_index++];
-            sp.Temperature_float = (float)response[rel_index++];
+            sp.Temperature_ground = response[rel_index++];
+            sp.Temperature_float = response[rel_index++];
             if (bogus_values) {
                 sp.Temperature_float = 0;
             }
@@ -930,13 +930,13 @@ namespace BriraDex.Power.Protocol.Core
                 sp.VMon_DCM = 0;
             }
 
-            sp.Count_Gnd = (uint)response[rel_index++];
-            sp.Count_Fd = (uint)response[rel_index++];
-            sp.ResetRegister = (uint)response[rel_index++];
+            sp.Count_Gnd = response[rel_index++];
+            sp.Count_Fd = response[rel_index++];
+            sp.ResetRegister = response[rel_index++];
             if (bogus_values) {
                 sp.ResetRegister = 0;
             }
-            sp.LEDs = (uint)response[rel_index];
+            sp.LEDs = response[rel_index];
 
             return sp;
         }
