@@ -272,16 +272,16 @@ namespace BriraDex.Power.Protocol.Core
         private void LogProtocol(string str, byte[] buf)
         {
             TimeSpan elapsed = DateTime.Now - PsuStartTime;
-            string str2 = string.Format("|{0:000000.000}|{1} {2}", (DateTime.Now - PsuStartTime).TotalSeconds, str, BitConverter.ToString(buf));
+            string entry = string.Format("|{0:000000.000}|{1} {2}", (DateTime.Now - PsuStartTime).TotalSeconds, str, BitConverter.ToString(buf));
             // The count is checked before the enqueue, so the queue holds up to QUEUE_SIZE + 1
             // (21) entries. The queue is locked because exchanges log outside exchg_lock.
             lock (message_log)
             {
                 if (message_log.Count > QUEUE_SIZE)
                     message_log.Dequeue();
-                message_log.Enqueue(str2);
+                message_log.Enqueue(entry);
             }
-            _logger.Trace(elapsed.TotalSeconds, str2);
+            _logger.Trace(elapsed.TotalSeconds, entry);
         }
 
 
@@ -341,23 +341,23 @@ namespace BriraDex.Power.Protocol.Core
 
         public Byte[] Exchange(Byte[] Pkt, Int32 Attempts = 0, Int32 TimeoutMs = 0)
         {
-            int attempts_left;
+            int attempt;
             byte[] ret = null;
             Boolean sent = false;
             //
             if (Attempts <= 0) Attempts = DefaultRetries;
             if (TimeoutMs <= 0) TimeoutMs = DefaultTimeout;
 
-            // attempts_left counts up from zero and appears in the TX/RX log tags. With the
+            // attempt counts up from zero and appears in the TX/RX log tags. With the
             // defaults, a call makes at most 3 attempts of 250 ms each.
-            for (attempts_left = 0; attempts_left < Attempts; attempts_left++)
+            for (attempt = 0; attempt < Attempts; attempt++)
             {
                 // This lock is a *little* extra protection against
                 // various and surprising race conditions which were
                 // messing up the Winner3 demo program.
                 lock (exchg_lock)
                 {
-                    LogProtocol("TX" + attempts_left + ">>", Pkt);
+                    LogProtocol("TX" + attempt + ">>", Pkt);
 
                     lock (local_lock)
                     {
@@ -393,7 +393,7 @@ namespace BriraDex.Power.Protocol.Core
 
                 if (sent && ret != null)
                 {
-                    LogProtocol("RX" + attempts_left + "<<", ret);
+                    LogProtocol("RX" + attempt + "<<", ret);
 
                     // Only the opcode byte is compared. A reply with a matching opcode ends the
                     // loop, while a mismatch is logged and the next attempt waits again.
