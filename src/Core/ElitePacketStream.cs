@@ -105,7 +105,7 @@ namespace BriraDex.Power.Protocol.Core
                 int t;
                 for (t = rx_end; t < total_incoming; t++)
                 {
-                    if (rx_buffer[t] == (byte)FLAG)
+                    if (rx_buffer[t] == FLAG)
                     {
                         int tlen = t - rx_start;
                         if (tlen > 0)
@@ -115,7 +115,7 @@ namespace BriraDex.Power.Protocol.Core
                             for (from = to = rx_start; from < t; from++)
                             {
                                 byte c = rx_buffer[from];
-                                if (c == (byte)ESCAPE)
+                                if (c == ESCAPE)
                                 {
                                     // An escape as the last byte before the flag, or escape
                                     // followed by escape, discards the whole frame.
